@@ -13,7 +13,6 @@ using System.Net.Security;
 using System.Web.Script.Serialization;
 using System.Configuration;
 using System.Data;
-using Microsoft.ManagementConsole;
 using System.Security.Policy;
 using System.Security.Principal;
 using System.Web.Security;

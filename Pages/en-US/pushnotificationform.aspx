@@ -1,0 +1,38 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="TwoFactorDll.PushNotificationForm" %>
+<!DOCTYPE html>
+<html>
+<head>
+  <meta charset="utf-8" />
+  <title><%= L_CompanyName_Text %> - Waiting for your approval</title>
+  <style>.error { color: #b00020; }</style>
+</head>
+<body>
+  <form id="FrmSMS" runat="server">
+    <h2><asp:Label ID="lblTokenTitle" runat="server" /></h2>
+    <% if (Session["Message"] != null) { %>
+    <p class="error"><%= HttpUtility.HtmlEncode(Session["Message"]) %></p>
+    <% Session["Message"] = null; } %>
+    <p><asp:Label ID="MessageLabel" runat="server" /></p>
+    <p id="pollStatus">Waiting for your answer...</p>
+    <p>
+      <asp:Button ID="btnBack" runat="server" Text="Back" OnClick="btnBack_Click" />
+      <asp:Button ID="btnCancel" runat="server" Text="Cancel" OnClick="btnCancel_Click" />
+    </p>
+  </form>
+  <script>
+    // Asks the page itself every few seconds whether the request was answered.
+    (function poll() {
+      setTimeout(function () {
+        fetch(location.pathname + location.search + (location.search ? '&' : '?') + 'status=polling', { credentials: 'same-origin' })
+          .then(function (r) { return r.json(); })
+          .then(function (d) {
+            if (d.status === 'SUCCESS') location.href = '../en-US/default.aspx';
+            else if (d.status === 'DENIED') document.getElementById('pollStatus').textContent = 'The request was denied.';
+            else poll();
+          })
+          .catch(poll);
+      }, 3000);
+    })();
+  </script>
+</body>
+</html>
