@@ -42,6 +42,10 @@ public class SetUpTests
 
         browser.Post(page, "btnSendOtp", ("txtPhoneNumber", "+15550109001"), ("txtEmail", ""));
         Assert.Contains("A one-time code has been sent to +15550109001.", browser.Html);
+        browser.PostCode(page, "btnValidateOtp", Site.Code("+15550109001") == "000000" ? "111111" : "000000");
+        Assert.Contains("style=\"display:flex;\">400: Invalid otp entered. Please try again.", browser.Get(page).Html);
+
+        browser.Post(page, "btnSendOtp", ("txtPhoneNumber", "+15550109001"), ("txtEmail", ""));
         browser.PostCode(page, "btnValidateOtp", Site.Code("+15550109001"));
         browser.AssertSignedIn();
         Assert.Equal(new[] { "OTP OVER SMS" }, OfferedAtNextSignIn("erin"));
