@@ -118,7 +118,7 @@ app.MapPost("/api/auth/challenge", (JsonObject body) =>
 {
     string authType = Str(body, "authType");
     string username = Str(body, "username");
-    var tx = new Tx { AuthType = authType };
+    var tx = new Tx();
     string message;
     switch (authType)
     {
@@ -143,7 +143,6 @@ app.MapPost("/api/auth/challenge", (JsonObject body) =>
             var registered = kbaUser?["securityQuestions"]?.AsArray().Select(q => Str(q.AsObject(), "question")).ToList();
             if (registered == null || registered.Count < 2) return Failed("No security questions are registered.");
             tx.Questions = registered.OrderBy(_ => RandomNumberGenerator.GetInt32(1000)).Take(2).ToList();
-            tx.UserKey = Str(kbaUser, "email");
             message = "Please answer your security questions.";
             break;
         case "OUT OF BAND SMS":
@@ -154,7 +153,6 @@ app.MapPost("/api/auth/challenge", (JsonObject body) =>
             bool needsUser = authType == "PUSH NOTIFICATIONS" || authType == "MOBILE AUTHENTICATION";
             if (string.IsNullOrEmpty(target) || needsUser && FindUser(target) == null)
                 return Failed("No recipient for " + authType + ".");
-            tx.UserKey = target;
             Send(authType, target, "accept " + Link(tx, "accept") + " deny " + Link(tx, "deny"));
             message = authType == "MOBILE AUTHENTICATION" ? "Scan the QR code with the melroNix Authenticator app."
                 : authType == "PUSH NOTIFICATIONS" ? "A push notification has been sent to your melroNix Authenticator app. Please ACCEPT or DENY it."
@@ -247,7 +245,7 @@ app.MapPost("/api/auth/register-mobile", (JsonObject body) =>
 {
     string email = Str(body, "username");
     if (FindUser(email) == null) return Failed("User not found.");
-    var tx = new Tx { AuthType = "REGISTER MOBILE", UserKey = email };
+    var tx = new Tx();
     transactions[tx.Id] = tx;
     Send("REGISTER MOBILE", email, "accept " + Link(tx, "accept"));
     return Results.Json(new { status = "IN_PROGRESS", txId = tx.Id, qrCode = QrPng(Link(tx, "accept")), message = "Scan the QR code with the melroNix Authenticator app." });
@@ -300,9 +298,7 @@ void Send(string channel, string to, string text)
 class Tx
 {
     public string Id { get; } = Guid.NewGuid().ToString("N");
-    public string AuthType;
     public string Code;
-    public string UserKey;
     public List<string> Questions;
     public string State = "IN_PROGRESS";
     public DateTime Created = DateTime.UtcNow;
