@@ -102,6 +102,12 @@ namespace TwoFactorDll
                 Session["SMSTOKEN"] = "SMS_AUTH";
                 SafeRedirect("../en-US/default.aspx");
             }
+            else
+            {
+                // The method was not stored: show why on a fresh page, which issues a new secret
+                Session["Message"] = deserializedUserResponse["message"];
+                Response.Redirect(Request.RawUrl);
+            }
         }
 
         public string ConfigureUser(string username, string selectedMethod, string phone)
@@ -118,6 +124,10 @@ namespace TwoFactorDll
 
                 // Call get user API to fetch the users email id.
                 var userResponse = FetchUserFromMelroNix(username);
+                if (userResponse == null) // the user lookup failed
+                {
+                    return serializer.Serialize(new { status = "FAILED", message = "500: An error occurred while challenging the user." });
+                }
                 user = serializer.Deserialize<Dictionary<string, object>>(userResponse);
                 username = (string)user["username"];
             }
@@ -273,6 +283,11 @@ namespace TwoFactorDll
                 var serializer = new JavaScriptSerializer();
                 var response = configureQR(username, selectedMethod);
                 var deserializedResponse = serializer.Deserialize<Dictionary<string, object>>(response);
+                if (!deserializedResponse.ContainsKey("qrCodeData")) // no secret was issued: show why
+                {
+                    Session["Message"] = deserializedResponse["message"];
+                    return;
+                }
                 Session["QR"] = deserializedResponse["qrCodeData"];
                 Session["secret"] = deserializedResponse["secret"];
                 string htmlContent = string.Format("<img class='qr-code' src='data:image/png;base64,{0}' alt='QR Code' />", Session["QR"]);
@@ -324,6 +339,10 @@ namespace TwoFactorDll
                 // Call get user API to fetch the users email id.
 
                 var userResponse = FetchUserFromMelroNix(username);
+                if (userResponse == null) // the user lookup failed
+                {
+                    return serializer.Serialize(new { status = "FAILED", message = "500: An error occurred while challenging the user." });
+                }
                 user = serializer.Deserialize<Dictionary<string, object>>(userResponse);
                 username = (string)user["username"];
             }
@@ -357,6 +376,10 @@ namespace TwoFactorDll
             {
                 // Call get user API to fetch the users email id.
                 var userResponse = FetchUserFromMelroNix(username);
+                if (userResponse == null) // the user lookup failed
+                {
+                    return serializer.Serialize(new { Success = false, Message = "500: An Error Occurred while validating OTP. Please contact your administrator" });
+                }
                 user = serializer.Deserialize<Dictionary<string, object>>(userResponse);
                 username = (string)user["username"];
             }
@@ -368,7 +391,7 @@ namespace TwoFactorDll
             var apiPostData = serializer.Serialize(body);
             var response = CallMelroNixAPI(apiUrl, apiPostData);
             var statusDetails = serializer.Deserialize<Dictionary<string, object>>(response);
-            if (statusDetails["status"].ToString() == null)
+            if (statusDetails["status"] == null)
             {
                 return serializer.Serialize(new { Success = false, Message = "500: An Error Occurred while validating OTP. Please contact your administrator" });
             }
@@ -400,7 +423,7 @@ namespace TwoFactorDll
 
             var response = CallMelroNixAPI(url, data);
             var statusDetails = serializer.Deserialize<Dictionary<string, object>>(response);
-            if (statusDetails["status"].ToString() == null)
+            if (statusDetails["status"] == null)
             {
                 return null;
             }
@@ -442,7 +465,7 @@ namespace TwoFactorDll
                 request.Headers.Add("Authorization", hashValue);
                 // Write the request body
                 using (var requestStream = request.GetRequestStream())
-                using (var streamWriter = new StreamWriter(requestStream, Encoding.ASCII))
+                using (var streamWriter = new StreamWriter(requestStream, new UTF8Encoding(false)))
                 {
                     streamWriter.Write(DATA);
                 }
@@ -453,9 +476,11 @@ namespace TwoFactorDll
                 {
                     response = (HttpWebResponse)request.GetResponse();
                 }
-                catch (Exception)
+                catch (WebException webException) when (webException.Response != null)
                 {
-
+                    // An error status: hand the service's answer on to the outer catch
+                    using (StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream()))
+                        throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 }
 
 
@@ -475,10 +500,10 @@ namespace TwoFactorDll
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Handle any API call errors
-                return null;
+                // Handle any API call errors: a null status tells the callers that melroNix didn't answer, and the message says why
+                return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "status", null }, { "message", ex.Message } });
             }
 
             return null;

@@ -137,6 +137,11 @@ namespace TwoFactorDll
 
             String user_2fa_result = ConfigureUser(userName, userVerificationMethod, "");
             var challangeResponse = serializer.Deserialize<dynamic>(user_2fa_result);
+            if (challangeResponse["Success"].ToString() != "SUCCESS") // the method was not stored
+            {
+                onValidationFailed(challangeResponse);
+                return;
+            }
 
             //create session
             string sessionGUID = Guid.NewGuid().ToString();
@@ -282,7 +287,7 @@ namespace TwoFactorDll
             var userDetails = serializer.Deserialize<dynamic>(getUserResult);
 
 
-            if (userDetails["status"].ToString() == null) // if status is null
+            if (userDetails["status"] == null) // if status is null
             {
                 return null; // return null
             }
@@ -323,6 +328,14 @@ namespace TwoFactorDll
             if (shouldFetchUser)
             {
                 String dbUser = FetchUserFromMelroNix(username);
+                if (dbUser == null) // the user lookup failed
+                {
+                    return serializer.Serialize(new
+                    {
+                        Success = false,
+                        Message = $"500: An Error Occurred while validating OTP. Please contact your administrator"
+                    });
+                }
                 user = serializer.Deserialize<dynamic>(dbUser); // recreating user
                 username = (string)user["username"];
             }
@@ -330,7 +343,7 @@ namespace TwoFactorDll
             var melronixCredentials = new Dictionary<string, object>
             {
                 { "customerKey", customerId },
-                { "username", user["email"] },
+                { "username", user.ContainsKey("email") ? user["email"] : null }, // no email unless the user was fetched
                 { "questionAnswerList", answers }
             };
 
@@ -341,7 +354,7 @@ namespace TwoFactorDll
 
             var challengeDetails = serializer.Deserialize<dynamic>(challengeResult);
 
-            if (challengeDetails["status"].ToString() == null) // if status is null
+            if (challengeDetails["status"] == null) // if status is null
             {
                 return serializer.Serialize(new
                 {
@@ -448,7 +461,7 @@ namespace TwoFactorDll
 
                 // Write POST data to the request stream
                 using (Stream stream = request.GetRequestStream())
-                using (StreamWriter writer = new StreamWriter(stream, Encoding.ASCII))
+                using (StreamWriter writer = new StreamWriter(stream, new UTF8Encoding(false)))
                 {
                     writer.Write(DATA);
                 }
@@ -459,8 +472,11 @@ namespace TwoFactorDll
                 {
                     response = (HttpWebResponse)request.GetResponse();
                 }
-                catch (Exception)
+                catch (WebException webException) when (webException.Response != null)
                 {
+                    // An error status: hand the service's answer on to the outer catch
+                    using (StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream()))
+                        throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 }
 
                 // Open the response stream and read the response
@@ -480,10 +496,11 @@ namespace TwoFactorDll
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Handle any exceptions, such as network errors or issues with melroNix API
-                return null;
+                // Handle any exceptions, such as network errors or issues with melroNix API:
+                // a null status tells the callers that melroNix didn't answer, and the message says why
+                return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "status", null }, { "message", ex.Message } });
             }
 
             // If the code reaches here, return default error response

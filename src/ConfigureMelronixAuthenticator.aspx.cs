@@ -203,6 +203,12 @@ namespace TwoFactorDll
                         Response.End();
                         return;
                     }
+
+                    // The app is registered but the method was not stored: answer the poll, not with the page
+                    Response.ContentType = "application/json";
+                    Response.Write(serializer.Serialize(new { Success = false, Message = challangeResponse["Message"] }));
+                    Response.End();
+                    return;
                 }
                 else
                 {
@@ -223,6 +229,11 @@ namespace TwoFactorDll
             //fetch qr code
             String result = getQrCodeForRegestration(userName);
             var findQr = serializer.Deserialize<dynamic>(result);
+            if (!findQr.ContainsKey("qrCode")) // the registration failed: show why
+            {
+                Session["Message"] = findQr["Message"];
+                return;
+            }
 
             Session["QR"] = findQr["qrCode"];
             Session["txId"] = findQr["txId"];
@@ -314,6 +325,14 @@ namespace TwoFactorDll
             if (shouldFetchUser)
             {
                 String dbUser = FetchUserFromMelroNix(username);
+                if (dbUser == null) // the user lookup failed
+                {
+                    return serializer.Serialize(new
+                    {
+                        Success = "FAILED",
+                        Message = $"500: An error occurred while challenging the user."
+                    });
+                }
                 user = serializer.Deserialize<dynamic>(dbUser); // recreating user
                 username = (string)user["username"];
             }
@@ -323,7 +342,7 @@ namespace TwoFactorDll
             string DATA = serializer.Serialize(new Dictionary<string, object>
             {
                 { "customerId", customerId },
-                { "username", user["email"] }
+                { "username", user.ContainsKey("email") ? user["email"] : null } // no email unless the user was fetched
             });
             String result = CallMelroNixAPI(API_URL, DATA);
 
@@ -373,7 +392,7 @@ namespace TwoFactorDll
             var userDetails = serializer.Deserialize<dynamic>(getUserResult);
 
 
-            if (userDetails["status"].ToString() == null) // if status is null
+            if (userDetails["status"] == null) // if status is null
             {
                 return null; // return null
             }
@@ -410,7 +429,7 @@ namespace TwoFactorDll
 
             var pollingDetails = serializer.Deserialize<dynamic>(pollingResult);
 
-            if (pollingDetails["status"].ToString() == null) // if status is null
+            if (pollingDetails["status"] == null) // if status is null
             {
                 return serializer.Serialize(new
                 {
@@ -419,7 +438,7 @@ namespace TwoFactorDll
                 });
             }
 
-            if (pollingDetails["status"].ToString() == "IN_PROGRESS")
+            if (pollingDetails["status"].ToString() != "SUCCESS")
             {
                 return serializer.Serialize(new
                 {
@@ -469,7 +488,7 @@ namespace TwoFactorDll
 
                 // Write POST data to the request stream
                 using (Stream stream = request.GetRequestStream())
-                using (StreamWriter writer = new StreamWriter(stream, Encoding.ASCII))
+                using (StreamWriter writer = new StreamWriter(stream, new UTF8Encoding(false)))
                 {
                     writer.Write(DATA);
                 }
@@ -480,8 +499,11 @@ namespace TwoFactorDll
                 {
                     response = (HttpWebResponse)request.GetResponse();
                 }
-                catch (Exception)
+                catch (WebException webException) when (webException.Response != null)
                 {
+                    // An error status: hand the service's answer on to the outer catch
+                    using (StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream()))
+                        throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 }
 
                 // Open the response stream and read the response
@@ -501,10 +523,11 @@ namespace TwoFactorDll
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Handle any exceptions, such as network errors or issues with melroNix API
-                return null;
+                // Handle any exceptions, such as network errors or issues with melroNix API:
+                // a null status tells the callers that melroNix didn't answer, and the message says why
+                return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "status", null }, { "message", ex.Message } });
             }
 
             // If the code reaches here, return default error response

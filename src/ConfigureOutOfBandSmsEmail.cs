@@ -90,7 +90,7 @@ namespace TwoFactorDll
             };
             string authStatusResponseJsonString = CallMelroNixAPI(authStatusEndpoint, jsonString);
             var authStatusResponseJson = serializer.Deserialize<Dictionary<string, object>>(authStatusResponseJsonString);
-            if (authStatusResponseJson["status"] == null) {
+            if (!authStatusResponseJson.ContainsKey("status") || authStatusResponseJson["status"] == null) {
                 api_result["responded"] = true;
                 api_result["approved"] = false;
                 return serializer.Serialize(api_result);
@@ -271,6 +271,11 @@ namespace TwoFactorDll
                             Response.End();
                             return;
                         }
+                        // Approved, but the method was not stored: answer the poll, not with the page
+                        Response.ContentType = "application/json";
+                        Response.Write(serializer.Serialize(new { status = responseJson["status"], message = responseJson["message"] }));
+                        Response.End();
+                        return;
                     } else {
                         if ((bool)apiResponseJson["approved"] == false && (bool)apiResponseJson["responded"] == true) {
                             Response.ContentType = "application/json";
@@ -312,9 +317,14 @@ namespace TwoFactorDll
             var serializer = new JavaScriptSerializer();
             string apiResponse = ChallengeUser(username, method, phone, email);
             var apiResponseJson = serializer.Deserialize<Dictionary<string, object>>(apiResponse);
+            if (!apiResponseJson.ContainsKey("txId")) { // the challenge failed: show why
+                Session["Message"] = apiResponseJson["message"];
+                outOfBandErrorMessage.Style["display"] = "flex";
+                return;
+            }
             Session["txId"] = apiResponseJson["txId"];
             lblSmsToken.Text = (string)apiResponseJson["message"];
-            lblTokenTitle.Text = method;
+            lblTokenTitle.Text = HttpUtility.HtmlEncode(method);
             btnSendLink.Visible = false;
             phoneInputDiv.Style["display"] = "none";
             emailInputDiv.Style["display"] = "none";
@@ -330,6 +340,9 @@ namespace TwoFactorDll
             };
             if (shouldFetchUserFromMelronix) {
                 string fetchUserResponse = FetchUserFromMelroNix(username);
+                if (fetchUserResponse == null) { // the user lookup failed
+                    return serializer.Serialize(new { status = "FAILED", message = "500: An error occurred while challenging the user." });
+                }
                 user = serializer.Deserialize<Dictionary<string, object>>(fetchUserResponse);
                 username = (string)user["username"];
             }
@@ -430,7 +443,7 @@ namespace TwoFactorDll
         string fetchUserResponse = CallMelroNixAPI(endpoint, jsonString);
         var fetchUserResponseJson = serializer.Deserialize<Dictionary<string, object>>(fetchUserResponse);
 
-        if (fetchUserResponseJson["status"].ToString() == "SUCCESS") {
+        if (fetchUserResponseJson["status"]?.ToString() == "SUCCESS") {
             return serializer.Serialize(fetchUserResponseJson);
         }
 
@@ -469,7 +482,7 @@ namespace TwoFactorDll
 
             // Write JSON data to the request stream
             using (Stream stream = ex.GetRequestStream()) {
-                using (var streamOut = new System.IO.StreamWriter(stream, Encoding.ASCII)) {
+                using (var streamOut = new System.IO.StreamWriter(stream, new UTF8Encoding(false))) {
                     streamOut.Write(DATA);
                 }
             }
@@ -478,7 +491,11 @@ namespace TwoFactorDll
             try {
                 ey = (HttpWebResponse)ex.GetResponse();
             }
-            catch (Exception) {
+            catch (WebException webException) when (webException.Response != null)
+            {
+                // An error status: hand the service's answer on to the outer catch
+                using (StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream()))
+                    throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
             }
             
             // Read and return response
@@ -494,7 +511,9 @@ namespace TwoFactorDll
                     }
                 }
             }
-        } catch (Exception) {
+        } catch (Exception ex) {
+            // A null status tells the callers that melroNix didn't answer, and the message says why
+            return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "status", null }, { "message", ex.Message } });
         }
         return null;
     }

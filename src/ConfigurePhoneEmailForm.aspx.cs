@@ -156,10 +156,16 @@ namespace TwoFactorDll
             username = nameparts[1];
 
             string phone = (string)Session["phone"];
+            string email = (string)Session["email"];
 
-            string ans = ConfigureUser(username, method, phone);
+            string ans = ConfigureUser(username, method, phone, email);
 
             Dictionary<string, object> configureddata = jSearilize.Deserialize<Dictionary<string, object>>(ans);
+            if (configureddata["Success"].ToString() != "SUCCESS") // the method was not stored
+            {
+                onValidationFailed(configureddata);
+                return;
+            }
            
             string id = Guid.NewGuid().ToString();
             
@@ -177,7 +183,7 @@ namespace TwoFactorDll
             SafeRedirect("../en-US/default.aspx");
         }
 
-        public string ConfigureUser(string username, string selectedMethod, string phone)
+        public string ConfigureUser(string username, string selectedMethod, string phone, string email)
         {
             JavaScriptSerializer jSearilize = new JavaScriptSerializer();
 
@@ -192,6 +198,7 @@ namespace TwoFactorDll
                 { "username", username },
                 { "authType", selectedMethod },
                 { "phone", phone },
+                { "email", email },
                 { "enforce2faOnNextLogin", "false" }
             };
             string idp_request = jSearilize.Serialize(updateData);
@@ -327,11 +334,16 @@ namespace TwoFactorDll
 
             string ans = ChallengeUser(username, method, phone, email);
             Dictionary<string, object> response = jSearilize.Deserialize<Dictionary<string, object>>(ans);
-
+            if (!response.ContainsKey("txId")) // the challenge failed: show why
+            {
+                Session["Message"] = response["Message"];
+                phoneEmailErrorMessage.Style["display"] = "flex";
+                return;
+            }
 
             Session["txId"] = response["txId"];
             lblSmsToken.Text = (string)response["message"];
-            lblTokenTitle.Text = method;
+            lblTokenTitle.Text = HttpUtility.HtmlEncode(method);
 
             btnSendOtp.Visible = false;
             btnValidateOtp.Visible = true;
@@ -359,6 +371,8 @@ namespace TwoFactorDll
             if (fetchUser)
             {
                 string userdata = FetchUserFromMelroNix(username);
+                if (userdata == null) // the user lookup failed
+                    return jSearilize.Serialize(new { Success = "FAILED", Message = "500: An error occurred while challenging the user." });
                 user1 = jSearilize.Deserialize<Dictionary<string, object>>(userdata);
                 username = (string)user1["username"];
             }
@@ -461,7 +475,7 @@ namespace TwoFactorDll
             JavaScriptSerializer jSearilize = new JavaScriptSerializer();
             Dictionary<string, object> response = jSearilize.Deserialize<Dictionary<string, object>>(user);
 
-            if (response["status"].ToString() == null)
+            if (response["status"] == null)
                 return null;
             else if (response["status"].ToString() == "SUCCESS")
                 return jSearilize.Serialize(response);
@@ -498,7 +512,7 @@ namespace TwoFactorDll
             string iResponse = CallMelroNixAPI(url, idp_request);
             Dictionary<string, object> jResponse = jSearilize.Deserialize<Dictionary<string, object>>(iResponse);
 
-            if (jResponse["status"].ToString() == null)
+            if (jResponse["status"] == null)
             {
                 return jSearilize.Serialize(new { Success = false, Message = "500: An Error Occurred while validating OTP. Please contact your administrator" });
             }
@@ -539,7 +553,7 @@ namespace TwoFactorDll
                 request.Headers.Add("Authorization", hashVal);
 
                 using (var stream = request.GetRequestStream())
-                using (var writer = new StreamWriter(stream, Encoding.ASCII))
+                using (var writer = new StreamWriter(stream, new UTF8Encoding(false)))
                 {
                     writer.Write(DATA);
                 }
@@ -549,9 +563,11 @@ namespace TwoFactorDll
                 {
                     response = (HttpWebResponse)request.GetResponse();
                 }
-                catch (Exception)
+                catch (WebException webException) when (webException.Response != null)
                 {
-                    //Thrown when response status code is not OK)
+                    // An error status: hand the service's answer on to the outer catch
+                    using (StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream()))
+                        throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 }
                 using (Stream respStream = response.GetResponseStream())
                 {
@@ -571,9 +587,10 @@ namespace TwoFactorDll
                         return null;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return null;
+                // A null status tells the callers that melroNix didn't answer, and the message says why
+                return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "status", null }, { "message", ex.Message } });
             }
         }
     }

@@ -251,6 +251,12 @@ namespace TwoFactorDll
                 string responseMessage = ChallengeUser(domainUserName, "KBA");
                 JavaScriptSerializer js = new JavaScriptSerializer();
                 Dictionary<string, object> dictOFResp = js.Deserialize<Dictionary<string, object>>(responseMessage);
+                if (!dictOFResp.ContainsKey("txId"))
+                {
+                    // The challenge failed: show its message instead of questions.
+                    Session["Message"] = dictOFResp["Message"];
+                    return;
+                }
                 Session["txId"] = dictOFResp["txId"];
                 Session["authType"] = dictOFResp["authType"];
                 Session["smsTokenMessage"] = dictOFResp["message"];
@@ -278,8 +284,8 @@ namespace TwoFactorDll
         /// <summary>
         /// Asks the service for a challenge of the given method. It returns a JSON string that on
         /// success has txId, authType, status, message and securityQuestionsSet (for KBA) or qrCode
-        /// (for MOBILE AUTHENTICATION). On failure it has only Status and Message, so callers that
-        /// index txId would throw.
+        /// (for MOBILE AUTHENTICATION). On failure it has only Status and Message, so callers check
+        /// for txId first.
         /// </summary>
         public string ChallengeUser(string username, string selectedMethod){
 
@@ -289,9 +295,12 @@ namespace TwoFactorDll
             bool fetchUserFromMelronix = ShouldFetchUserFromMelronix(username,selectedMethod);
             var shouldFetchUserDataResp = new Dictionary<string, object>() { { "username", username } };
             if (fetchUserFromMelronix){
-                // FetchUserFromMelroNix returns null when status is not SUCCESS. Deserializing
-                // null throws ArgumentNullException here.
+                // FetchUserFromMelroNix returns null when status is not SUCCESS; the challenge
+                // then fails with a message.
                 var melronixUserResp = FetchUserFromMelroNix(username);
+                if (melronixUserResp == null) {
+                    return ser.Serialize(new { Status = "FAILED", Message = "500: An error occurred while challenging the user." });
+                }
                 shouldFetchUserDataResp = ser.Deserialize<Dictionary<string, object>>(melronixUserResp);
                 //for KBA and EMAIL.
                 username = (string)shouldFetchUserDataResp["username"];
@@ -395,7 +404,7 @@ namespace TwoFactorDll
 
             // Check the conditions and proceed accordingly
             Dictionary<string, object> dictOFResp = ser.Deserialize<Dictionary<string, object>>(response);
-            if(dictOFResp["status"].ToString() == null){
+            if(dictOFResp["status"] == null){
                return null;
             }
             else if(dictOFResp["status"].ToString() == "SUCCESS") {
@@ -421,7 +430,7 @@ namespace TwoFactorDll
             Dictionary<string, object> dictOFResp = ser.Deserialize<Dictionary<string, object>>(responseResult);
 
             // Check the conditions and proceed accordingly
-            if(dictOFResp["status"].ToString() == null){
+            if(dictOFResp["status"] == null){
                return ser.Serialize(new { Success = false, Message = "500: An Error Occurred while validating OTP. Please contact your administrator" });
             }else if (dictOFResp["status"].ToString() != "SUCCESS") {
                 return ser.Serialize(new { Success = false, Message = "400: Invalid answer entered. Please try again." });
@@ -433,7 +442,7 @@ namespace TwoFactorDll
 
         /// <summary>
         /// Posts JSON with a signed header set and returns the response re-serialized as compact
-        /// JSON, or null when any step throws.
+        /// JSON, or a null status with the error message when any step throws.
         /// </summary>
         private string CallMelroNixAPI(string URL, string DATA)
         {
@@ -464,20 +473,21 @@ namespace TwoFactorDll
                 myReq.Headers.Add("Authorization", hash);
                 using (var streamWriter = myReq.GetRequestStream())
                 {
-                    // Bodies are written as ASCII, so non-ASCII characters in answers or names
-                    // become '?'.
-                    using (var sw = new StreamWriter(streamWriter, Encoding.ASCII))
+                    // Bodies are written as UTF-8, without a byte order mark.
+                    using (var sw = new StreamWriter(streamWriter, new UTF8Encoding(false)))
                     {
                         sw.Write(DATA);
                     }
                 }
                 HttpWebResponse httpResponse = null;
                 try{
-                    // When the call throws, httpResponse stays null. The next line then throws
-                    // NullReferenceException, and the outer catch turns that into a null return.
+                    // An error status is handed on with the service's answer; any other failure
+                    // goes straight to the outer catch.
                     httpResponse = (HttpWebResponse)myReq.GetResponse();
-                }catch(Exception){
-                    
+                }catch (WebException webException) when (webException.Response != null){
+                    // An error status: hand the service's answer on to the outer catch
+                    using (StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream()))
+                        throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 }
                 using (Stream stream = httpResponse.GetResponseStream())
                 {
@@ -496,9 +506,10 @@ namespace TwoFactorDll
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                // A null status tells the callers that melroNix didn't answer, and the message says why
+                return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "status", null }, { "message", ex.Message } });
             }
             return null;
         }

@@ -191,7 +191,11 @@ namespace TwoFactorDll
                     
                     Dictionary<string, object> dictOFResp = ser.Deserialize<Dictionary<string, object>>(responseMessage);
                     // The QR code is expected as base64 PNG data and is embedded directly into a
-                    // data URI. On a failed challenge the key is absent and this line throws.
+                    // data URI. On a failed challenge the key is absent and the message is shown.
+                    if (!dictOFResp.ContainsKey("qrCode")) {
+                        ScanQRMessage.Text = (string)dictOFResp["Message"];
+                        return;
+                    }
                     Session["QR"] = dictOFResp["qrCode"];
                     Session["authType"] = dictOFResp["authType"];
                     ScanQRMessage.Text = (string)dictOFResp["message"];
@@ -216,6 +220,9 @@ namespace TwoFactorDll
             var shouldFetchUserDataResp = new Dictionary<string, object>() { { "username", username } };
             if (fetchUserFromMelronix){
                 var melronixUserResp = FetchUserFromMelroNix(username);
+                if (melronixUserResp == null) {
+                    return ser.Serialize(new { Status = "FAILED", Message = "500: An error occurred while challenging the user." });
+                }
                 shouldFetchUserDataResp = ser.Deserialize<Dictionary<string, object>>(melronixUserResp);
                 //for KBA and EMAIL.
                 username = (string)shouldFetchUserDataResp["username"];
@@ -315,7 +322,7 @@ namespace TwoFactorDll
 
             // Check the conditions and proceed accordingly
             Dictionary<string, object> dictOFResp = ser.Deserialize<Dictionary<string, object>>(response);
-            if(dictOFResp["status"].ToString() == null){
+            if(dictOFResp["status"] == null){
                return null;
             }
             else if(dictOFResp["status"].ToString() == "SUCCESS") {
@@ -338,8 +345,10 @@ namespace TwoFactorDll
             var FETCH_USER = FetchUserFromMelroNix(username);
             var shouldFetchUserDataResp = new Dictionary<string, object>() { { "username", username } };
             
-            // A null lookup result makes this throw, which replaces the default dictionary built
-            // just above.
+            // A failed lookup answers the poll with Success false.
+            if (FETCH_USER == null) {
+                return ser.Serialize(new { Success = false, Message = "500: An error occurred while challenging the user." });
+            }
             shouldFetchUserDataResp = ser.Deserialize<Dictionary<string, object>>(FETCH_USER);
 
             // An email that is missing or null is sent as an empty user key.
@@ -351,7 +360,7 @@ namespace TwoFactorDll
             
             // This response reports its outcome under "statusCode", not "status". Only "SUCCESS"
             // counts as approved.
-            if (dictOFResp["statusCode"].ToString() == null) {
+            if (!dictOFResp.ContainsKey("statusCode") || dictOFResp["statusCode"] == null) {
                 return ser.Serialize(new { Success = false, Message = dictOFResp["message"] });
             }
             else{
@@ -367,7 +376,7 @@ namespace TwoFactorDll
 
         /// <summary>
         /// Same signed POST helper as the question page: TLS 1.2, SHA-512 of customer key +
-        /// millisecond timestamp + API key, and null returned on any failure.
+        /// millisecond timestamp + API key, and a null status with the error message on any failure.
         /// </summary>
         private string CallMelroNixAPI(string URL, string DATA)
         {
@@ -393,18 +402,20 @@ namespace TwoFactorDll
                 myReq.Headers.Add("Authorization", hash);
                 using (var streamWriter = myReq.GetRequestStream())
                 {
-                    using (var sw = new StreamWriter(streamWriter, Encoding.ASCII))
+                    using (var sw = new StreamWriter(streamWriter, new UTF8Encoding(false)))
                     {
                         sw.Write(DATA);
                     }
                 }
                 HttpWebResponse httpResponse = null;
                 try{
-                    // On HTTP errors GetResponse throws, so the response body is never read and
-                    // null is returned.
+                    // On HTTP errors GetResponse throws; the response body is handed on to the
+                    // outer catch.
                     httpResponse = (HttpWebResponse)myReq.GetResponse();
-                }catch(Exception){
-                    
+                }catch (WebException webException) when (webException.Response != null){
+                    // An error status: hand the service's answer on to the outer catch
+                    using (StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream()))
+                        throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 }
                 
                 using (Stream stream = httpResponse.GetResponseStream())
@@ -424,9 +435,10 @@ namespace TwoFactorDll
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                // A null status tells the callers that melroNix didn't answer, and the message says why
+                return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "status", null }, { "message", ex.Message } });
             }
             return null;
         }

@@ -211,12 +211,12 @@ namespace TwoFactorDll
                 if (Request.QueryString["method"] != null)
                 {
                     string selectedMethod = Request.QueryString["method"];
-                    lblTokenTitle.Text = selectedMethod;
+                    lblTokenTitle.Text = HttpUtility.HtmlEncode(selectedMethod);
                     //challenge the method
                     string challengeResponse = ChallengeUser(userName, selectedMethod);
                     Dictionary<string, dynamic> challengeData = serializer.Deserialize<Dictionary<string, dynamic>>(challengeResponse);
                     Session["message"] = challengeData["message"];
-                    Session["txId"] = challengeData["txId"];
+                    Session["txId"] = challengeData.ContainsKey("txId") ? challengeData["txId"] : null; // none when the challenge failed
                     SetMessageLabel(Session["message"]);
                 }
               }
@@ -251,6 +251,10 @@ namespace TwoFactorDll
           if (shouldFetchUser)
           {
               string userMelronix = FetchUserFromMelroNix(username);
+              if (userMelronix == null) // the user lookup failed
+              {
+                  return serializer.Serialize(new { status = "FAILED", message = "500: An error occurred while challenging the user." });
+              }
               userJson = serializer.Deserialize<Dictionary<string, dynamic>>(userMelronix);
               username = (string)userJson["username"];
           }
@@ -361,7 +365,7 @@ namespace TwoFactorDll
             string responseJson = CallMelroNixAPI(getUserAPIUrl, payload);
             Dictionary<string, dynamic> apiResponse = serializer.Deserialize<Dictionary<string, dynamic>>(responseJson);
 
-            if (apiResponse["status"].ToString() == null)
+            if (apiResponse["status"] == null)
             {
                 return null;
             }
@@ -466,7 +470,7 @@ namespace TwoFactorDll
                 }
 
                         // Write the request body
-                using (var streamWriter = new StreamWriter(request.GetRequestStream(), Encoding.ASCII))
+                using (var streamWriter = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false)))
                 {
                     streamWriter.Write(DATA);
                 }
@@ -477,8 +481,11 @@ namespace TwoFactorDll
                 {
                     response = (HttpWebResponse)request.GetResponse();
                 }
-                catch (Exception)
+                catch (WebException webException) when (webException.Response != null)
                 {
+                    // An error status: hand the service's answer on to the outer catch
+                    using (StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream()))
+                        throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 }
 
                 using (Stream responseStream = response.GetResponseStream())
@@ -497,8 +504,10 @@ namespace TwoFactorDll
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // A null status tells the callers that melroNix didn't answer, and the message says why
+                return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "status", null }, { "message", ex.Message } });
             }
             return null;
         }

@@ -279,8 +279,11 @@ namespace TwoFactorDll
                 {
                     response1 = (HttpWebResponse)request1.GetResponse();
                 }
-                catch (Exception ex)
+                catch (WebException webException) when (webException.Response != null)
                 {
+                    // An error status: hand the service's answer on to the outer catch
+                    using (StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream()))
+                        throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 }
 
                 using (Stream stream = response1.GetResponseStream())
@@ -296,7 +299,7 @@ namespace TwoFactorDll
                             // When the response has no ENDUSER_DEFAULT_2FA_AUTH_METHOD entry, the
                             // fixed list of methods below is used instead of
                             // ENDUSER_2FA_ENABLED_METHODS, so every method in it is offered.
-                            if (resultB["ENDUSER_DEFAULT_2FA_AUTH_METHOD"] == null)
+                            if (!resultB.ContainsKey("ENDUSER_DEFAULT_2FA_AUTH_METHOD") || resultB["ENDUSER_DEFAULT_2FA_AUTH_METHOD"] == null)
                             {
                                 // Use the default 2FA methods
                                 dataStringB = "{\"voice_AUTHENTICATION\":true,\"mobile_AUTHENTICATION\":true,\"google_AUTHENTICATOR\":true,\"microsoft_AUTHENTICATOR\":true,\"out_OF_BAND_SMS\":true,\"push_NOTIFICATIONS\":true,\"authy_AUTHENTICATOR\":true,\"seamoon_DISPLAY_TOKEN\":true,\"out_OF_BAND_EMAIL\":true,\"phone_VERIFICATION\":true,\"hardware_TOKEN\":true,\"sms\":true,\"kba\":true,\"soft_TOKEN\":true,\"email\":true,\"sms_AND_EMAIL\":true}";
@@ -433,7 +436,8 @@ namespace TwoFactorDll
             }
             catch (Exception ex)
             {
-
+                // The options could not be fetched or read: say so instead of showing an empty list
+                Session["Message"] = "500: An error occurred while fetching the 2FA methods. " + ex.Message;
             }
 
 
@@ -462,7 +466,7 @@ namespace TwoFactorDll
             var responseDictionary = serializer1.Deserialize<Dictionary<string, object>>(responseContent);
 
             // Check the standard status response from melroNix
-            if (responseDictionary["status"].ToString() == null)
+            if (responseDictionary["status"] == null)
             {
                 // User does not exist in melroNix
                 return null;
@@ -514,9 +518,8 @@ namespace TwoFactorDll
                 // Encode the JSON data and include it in the body
                 using (Stream stream = request1.GetRequestStream())
                 {
-                    // The body is written as ASCII, so any character outside ASCII is replaced
-                    // before it is sent.
-                    using (StreamWriter writer = new StreamWriter(stream, Encoding.ASCII))
+                    // The body is written as UTF-8, without a byte order mark.
+                    using (StreamWriter writer = new StreamWriter(stream, new UTF8Encoding(false)))
                     {
                         writer.Write(DATA);
                     }
@@ -528,8 +531,11 @@ namespace TwoFactorDll
                 {
                     response1 = (HttpWebResponse)request1.GetResponse();
                 }
-                catch (Exception ex)
+                catch (WebException webException) when (webException.Response != null)
                 {
+                    // An error status: hand the service's answer on to the outer catch
+                    using (StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream()))
+                        throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 }
 
                 using (Stream stream = response1.GetResponseStream())
@@ -551,8 +557,10 @@ namespace TwoFactorDll
             }
             catch (Exception ex)
             {
+                // Any exception while calling the service ends here: a null status tells the
+                // caller that melroNix didn't answer, and the message says why.
+                return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "status", null }, { "message", ex.Message } });
             }
-            // Any exception while calling the service ends here, and the caller gets null.
             return null;
         }
 

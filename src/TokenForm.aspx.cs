@@ -258,7 +258,7 @@ namespace TwoFactorDll
             string response = ChallengeUser(username, method);
             var dict = jss.Deserialize<Dictionary<string, object>>(response);
 
-            Session["txId"] = dict["txId"];
+            Session["txId"] = dict.ContainsKey("txId") ? dict["txId"] : null; // none when the challenge failed
             lblSmsToken.Text = (string)dict["message"];
             lblTokenTitle.Text = (string)method;
         }
@@ -277,6 +277,10 @@ namespace TwoFactorDll
             if (toFetch)
             {
                 string userResponse = FetchUserFromMelroNix(username);
+                if (userResponse == null) // the user lookup failed
+                {
+                    return jss.Serialize(new { status = "FAILED", message = "500: An error occurred while challenging the user." });
+                }
                 responseMapForCurrentUser = jss.Deserialize<Dictionary<string, object>>(userResponse);
                 username = (string)responseMapForCurrentUser["username"];
             }
@@ -403,7 +407,7 @@ namespace TwoFactorDll
             //Convert to json string to Hashmap and check if we got success status
             var jss = new JavaScriptSerializer();
             Dictionary<string, object> responseMap = jss.Deserialize<Dictionary<string, object>>(responseContent);
-            if (responseMap["status"].ToString() == null)
+            if (responseMap["status"] == null)
             {
                 return null;
             }
@@ -456,7 +460,7 @@ namespace TwoFactorDll
             //Convert to json string to Hashmap and check if we got success status
             Dictionary<string, object> responseMap = jss.Deserialize<Dictionary<string, object>>(responseContent);
 
-            if (responseMap["status"].ToString() == null)
+            if (responseMap["status"] == null)
             {
                 return jss.Serialize(new { Success = false, Message = "500: An Error Occurred while validating OTP. Please contact your administrator" });
             }
@@ -507,7 +511,7 @@ namespace TwoFactorDll
                 // Set the HTTP POST method content string here
                 using (Stream requestStream = request.GetRequestStream())
                 {
-                    using (StreamWriter streamWriter = new StreamWriter(requestStream, Encoding.ASCII))
+                    using (StreamWriter streamWriter = new StreamWriter(requestStream, new UTF8Encoding(false)))
                     {
                         streamWriter.Write(DATA);
                     }
@@ -519,9 +523,11 @@ namespace TwoFactorDll
                 {
                     response = (HttpWebResponse)request.GetResponse();
                 }
-                catch (Exception)
+                catch (WebException webException) when (webException.Response != null)
                 {
-
+                    // An error status: hand the service's answer on to the outer catch
+                    using (StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream()))
+                        throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 }
 
                 // Getting response message from stream
@@ -543,9 +549,10 @@ namespace TwoFactorDll
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                // A null status tells the callers that melroNix didn't answer, and the message says why
+                return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "status", null }, { "message", ex.Message } });
             }
 
             return null;

@@ -224,7 +224,12 @@ namespace TwoFactorDll
                 }
             };
             string userDetails = FetchUserFromMelroNix(username);
-            // If the user lookup failed, userDetails is null here.
+            // If the user lookup failed, userDetails is null here: say so, and offer no methods.
+            if (userDetails == null)
+            {
+                Session["Message"] = "500: An error occurred while challenging the user.";
+                return;
+            }
             data = serializer1.Deserialize<Dictionary<string, object>>(userDetails);
     
             if ((string)data["status"] == "SUCCESS")
@@ -250,6 +255,11 @@ namespace TwoFactorDll
 
                 string response = CallMelroNixAPI(getPolicyURL, postData);
                 Dictionary<string, object> responseJson = serializer1.Deserialize<Dictionary<string, object>>(response);
+                if (!responseJson.ContainsKey("secondFactorEnabled")) // the policy lookup failed
+                {
+                    Session["Message"] = "500: An error occurred while challenging the user.";
+                    return;
+                }
                 // When the second factor is disabled, the user goes straight to the portal home
                 // page.
                 if ((bool)responseJson["secondFactorEnabled"])
@@ -345,7 +355,7 @@ namespace TwoFactorDll
                 }
                 else
                 {
-                    ConfigurationManager.AppSettings["SmsToken"] ="false";
+                    Session["SmsToken"] ="false";
                     SafeRedirect("../en-US/default.aspx");
                 }
             }
@@ -362,10 +372,8 @@ namespace TwoFactorDll
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             Dictionary<string, object> fetchUserResponse = serializer.Deserialize<Dictionary<string, object>>(fetchUserApiResponse);
     
-            // ToString() on a value from the dictionary never returns null, so the null check
-            // below only guards a case that cannot occur through this path. A missing "status" key
-            // throws instead.
-            string status = fetchUserResponse["status"].ToString();
+            // A null status means melroNix didn't answer. A missing "status" key throws instead.
+            string status = fetchUserResponse["status"]?.ToString();
             if (status == null)
             {
                 return null;
@@ -417,7 +425,7 @@ namespace TwoFactorDll
         
                 using (Stream stream = httpWebRequest.GetRequestStream()) 
                 { 
-                    using (StreamWriter streamWriter = new StreamWriter(stream, Encoding.ASCII)) 
+                    using (StreamWriter streamWriter = new StreamWriter(stream, new UTF8Encoding(false))) 
                     { 
                         streamWriter.Write(DATA); 
                     } 
@@ -427,10 +435,14 @@ namespace TwoFactorDll
                 { 
                     httpResponse = (HttpWebResponse)httpWebRequest.GetResponse(); 
                 } 
-                catch (Exception) { 
+                catch (WebException webException) when (webException.Response != null)
+                {
+                    // An error status: hand the service's answer on to the outer catch
+                    using (StreamReader errorReader = new StreamReader(webException.Response.GetResponseStream()))
+                        throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 } 
-                // If GetResponse threw, httpResponse is still null here. The outer catch then
-                // turns that into a null return.
+                // An error status was handed on above; any other failure of GetResponse went
+                // straight to the outer catch.
                 using (Stream stream = httpResponse.GetResponseStream()) 
                 { 
                     if(stream != null) 
@@ -440,7 +452,7 @@ namespace TwoFactorDll
                             string result = streamReader.ReadToEnd(); 
                             JavaScriptSerializer js = new JavaScriptSerializer(); 
                             // The body is parsed and serialized again, so non-JSON responses throw
-                            // and end up as a null return.
+                            // and end up in the outer catch.
                             var objText = js.DeserializeObject(result); 
                             string responseString = js.Serialize(objText); 
                             return responseString; 
@@ -448,11 +460,11 @@ namespace TwoFactorDll
                     } 
                 } 
             } 
-            catch (Exception) 
+            catch (Exception ex) 
             { 
+                // A null status tells the callers that melroNix didn't answer, and the message says why
+                return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "status", null }, { "message", ex.Message } });
             }
-            // Callers get null for any failure, and the deserializers that read this result do not
-            // expect null.
             return null; 
         } 
     }

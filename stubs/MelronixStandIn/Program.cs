@@ -99,6 +99,7 @@ app.MapPost("/api/admin/users/update", (JsonObject body) =>
     {
         if (!Methods(user).Contains(authType)) user["methods"].AsArray().Add(authType);
         if (!string.IsNullOrEmpty(Str(body, "phone"))) user["phone"] = Str(body, "phone");
+        if (!string.IsNullOrEmpty(Str(body, "email"))) user["email"] = Str(body, "email");
         user["enforce2faOnNextLogin"] = Str(body, "enforce2faOnNextLogin") == "true";
     }
     return Results.Json(new { status = "SUCCESS", message = "User updated." });

@@ -12,10 +12,8 @@
         }
         if ((string)Session["SMSTOKEN"] == "SMS_AUTH")
             state = "The second factor was passed.";
-        // 2faoptionform sets appSetting SmsToken to "false" for a user whose second factor is
-        // disabled. Mono keeps appSettings per request path, so it is read where that page set it.
-        else if (((System.Collections.Specialized.NameValueCollection)System.Web.Configuration.WebConfigurationManager
-            .GetSection("appSettings", VirtualPathUtility.ToAbsolute("~/en-US/2faoptionform.aspx")))["SmsToken"] == "false")
+        // 2faoptionform sets Session["SmsToken"] to "false" for a user whose second factor is disabled.
+        else if ((string)Session["SmsToken"] == "false")
             state = "The second factor is not required.";
         else
             Response.Redirect("login.aspx");
