@@ -53,6 +53,8 @@ public class SignInTests
         var alice = Browser.SignedIn("alice").Get("2faoptionform.aspx").Post("2faoptionform.aspx", "btnSubmit", ("hfSelectedOption", ""));
         Assert.Null(alice.Location);
         Assert.Contains("Please select a 2FA method.", alice.Html);
+
+        Assert.Contains("class=\"error\">500: An error occurred while challenging the user.", Browser.SignedIn("nobody").Get("2faoptionform.aspx").Html);
     }
 
     [Fact]
@@ -90,6 +92,10 @@ public class SignInTests
 
         browser.PostCode(page, "btnConfirm", Site.Code("+15550100101"));
         browser.AssertSignedIn();
+
+        // An unknown user, and a challenge the service refuses, show the message.
+        Assert.Contains("id=\"lblSmsToken\">500: An error occurred while challenging the user.", Browser.SignedIn("nobody").Get(page).Html);
+        Assert.Contains("id=\"lblSmsToken\">403: The strong authentication method", Browser.SignedIn("nobody").Get("tokenform.aspx?method=SOFT TOKEN").Html);
     }
 
     [Fact]
@@ -127,6 +133,10 @@ public class SignInTests
         questions = Questions(browser);
         browser.Post(page, "btnConfirm", ("txtAnswer1", AliceAnswers[questions[0]]), ("txtAnswer2", AliceAnswers[questions[1]]));
         browser.AssertSignedIn();
+
+        // An unknown user, and one with no questions registered, see the message.
+        Assert.Contains("class=\"error\">500: An error occurred while challenging the user.", Browser.SignedIn("nobody").Get(page).Html);
+        Assert.Contains("class=\"error\">403: The strong authentication method", Browser.SignedIn("bob").Get(page).Html);
     }
 
     [Fact]
@@ -140,6 +150,10 @@ public class SignInTests
         Assert.Equal("{\"Success\":true}", browser.Get("mobileauthentication.aspx?method=MOBILE AUTHENTICATION&status=polling").Html);
         Assert.False(string.IsNullOrEmpty(browser.Cookie("SessionId")));
         Assert.Contains("The second factor was passed.", browser.Get("default.aspx").Html);
+
+        var nobody = Browser.SignedIn("nobody").Get("mobileauthentication.aspx?method=MOBILE AUTHENTICATION");
+        Assert.Contains("id=\"ScanQRMessage\">500: An error occurred while challenging the user.", nobody.Html);
+        Assert.Equal("{\"Success\":false}", nobody.Get("mobileauthentication.aspx?method=MOBILE AUTHENTICATION&status=polling").Html);
     }
 
     [Fact]
@@ -159,5 +173,11 @@ public class SignInTests
         new Browser().Get(Site.Link("alice@example.test", "deny"));
         Assert.Equal("{\"status\":\"DENIED\"}", browser.Get(link + "&status=polling").Html);
         Assert.Null(browser.Cookie("SessionId"));
+
+        Assert.Contains("id=\"MessageLabel\">500: An error occurred while challenging the user.", Browser.SignedIn("nobody").Get(push).Html);
+        // A method the service refuses: its name is shown as text, then the message.
+        var refused = Browser.SignedIn("alice").Get("pushnotificationform.aspx?method=SMS %26 EMAIL");
+        Assert.Contains("id=\"lblTokenTitle\">SMS &amp; EMAIL</span>", refused.Html);
+        Assert.Contains("id=\"MessageLabel\">403: The strong authentication method", refused.Html);
     }
 }
