@@ -268,12 +268,12 @@ namespace TwoFactorDll
                 {
                     if (questionSet.Count > 0)
                     {
-                        lblQuestion1.Text = "Question 1: " + questionSet[0].ToString(); ;
+                        lblQuestion1.Text = "Question 1: " + questionSet[0].ToString();
                         Session["securityQuestion1"] = questionSet[0].ToString();
                     }
                     if (questionSet.Count > 1)
                     {
-                        lblQuestion2.Text = "Question 2: " + questionSet[1].ToString(); ;
+                        lblQuestion2.Text = "Question 2: " + questionSet[1].ToString();
                         Session["securityQuestion2"] = questionSet[1].ToString();
                     }
                 }
@@ -292,18 +292,18 @@ namespace TwoFactorDll
             var ser = new JavaScriptSerializer();
             string txName = "Windows MFA Login for " + username;
            
-            bool fetchUserFromMelronix = ShouldFetchUserFromMelronix(username,selectedMethod);
-            var shouldFetchUserDataResp = new Dictionary<string, object>() { { "username", username } };
-            if (fetchUserFromMelronix){
+            bool shouldFetchUser = ShouldFetchUserFromMelronix(username,selectedMethod);
+            var userData = new Dictionary<string, object>() { { "username", username } };
+            if (shouldFetchUser){
                 // FetchUserFromMelroNix returns null when status is not SUCCESS; the challenge
                 // then fails with a message.
                 var melronixUserResp = FetchUserFromMelroNix(username);
                 if (melronixUserResp == null) {
                     return ser.Serialize(new { Status = "FAILED", Message = "500: An error occurred while challenging the user." });
                 }
-                shouldFetchUserDataResp = ser.Deserialize<Dictionary<string, object>>(melronixUserResp);
+                userData = ser.Deserialize<Dictionary<string, object>>(melronixUserResp);
                 //for KBA and EMAIL.
-                username = (string)shouldFetchUserDataResp["username"];
+                username = (string)userData["username"];
             }
             string customerID = ConfigurationManager.AppSettings["CustomerID"];
             var requestBody = new Dictionary<string, object>() { { "customerKey", customerID }, { "authType", selectedMethod }, { "transactionName", txName } };
@@ -311,28 +311,28 @@ namespace TwoFactorDll
             switch (selectedMethod){
                 case "SMS":
                 case "OUT OF BAND SMS":
-                    requestBody["phone"] = shouldFetchUserDataResp["phone"];
+                    requestBody["phone"] = userData["phone"];
                     break;
                 case "EMAIL":
                 case "OUT OF BAND EMAIL":
-                    requestBody["email"] = shouldFetchUserDataResp["email"];
+                    requestBody["email"] = userData["email"];
                     break;
                 case "ALTERNATE EMAIL":
                     requestBody["username"] = username;
-                    requestBody["alternateEmail"] = shouldFetchUserDataResp["alternateEmail"];
+                    requestBody["alternateEmail"] = userData["alternateEmail"];
                     break;
                 case "KBA":
                 case "PUSH NOTIFICATIONS":
                 case "DISPLAY TOKEN":
                 case "SMS AND EMAIL":
                     // These methods send the stored email as the username, not the account name.
-                    requestBody["username"] = shouldFetchUserDataResp["email"];
+                    requestBody["username"] = userData["email"];
                     break;
                 case "MOBILE AUTHENTICATION":
-                    requestBody["username"] = shouldFetchUserDataResp["email"];
+                    requestBody["username"] = userData["email"];
                     break;
                 default:
-                    requestBody["username"] = shouldFetchUserDataResp["username"];
+                    requestBody["username"] = userData["username"];
                     break;
             }
             var requestData = ser.Serialize(requestBody);
@@ -463,18 +463,18 @@ namespace TwoFactorDll
                 string hash = "";
                 using (SHA512 sha512hash = SHA512.Create())
                 {
-                    byte[] getHash = Encoding.UTF8.GetBytes(stringToHash);
-                    byte[] byteData = sha512hash.ComputeHash(getHash);
+                    byte[] inputBytes = Encoding.UTF8.GetBytes(stringToHash);
+                    byte[] hashBytes = sha512hash.ComputeHash(inputBytes);
                     // Uppercase hex with no dashes, 128 characters for SHA-512.
-                    hash = BitConverter.ToString(byteData).Replace("-", string.Empty);
+                    hash = BitConverter.ToString(hashBytes).Replace("-", string.Empty);
                 }
                 myReq.Headers.Add("Customer-Key", customerID);
                 myReq.Headers.Add("Timestamp", timestamp.ToString());
                 myReq.Headers.Add("Authorization", hash);
-                using (var streamWriter = myReq.GetRequestStream())
+                using (var requestStream = myReq.GetRequestStream())
                 {
                     // Bodies are written as UTF-8, without a byte order mark.
-                    using (var sw = new StreamWriter(streamWriter, new UTF8Encoding(false)))
+                    using (var sw = new StreamWriter(requestStream, new UTF8Encoding(false)))
                     {
                         sw.Write(DATA);
                     }
@@ -499,9 +499,9 @@ namespace TwoFactorDll
                             var ser = new JavaScriptSerializer();
                             // Deserialize the JSON string into an object
                             dynamic deserializedObject = ser.DeserializeObject(result);
-                            // Serialize the object back into a beautified JSON string
-                            string jsbeautifiedString = ser.Serialize(deserializedObject);
-                            return jsbeautifiedString;
+                            // Serialize the object back into a JSON string
+                            string jsonString = ser.Serialize(deserializedObject);
+                            return jsonString;
                         }
                     }
                 }

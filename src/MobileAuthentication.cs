@@ -168,18 +168,16 @@ namespace TwoFactorDll
                         Response.Cookies.Add(sessionCookie);
 
                         Session["SMSTOKEN"] = "SMS_AUTH";
-                        bool success = true;
                         Response.ContentType = "application/json";
-                        string jsonResponse = ser.Serialize(new { Success = success });
+                        string jsonResponse = ser.Serialize(new { Success = true });
                         Response.Write(jsonResponse);
                         // Response.End throws ThreadAbortException to stop the page, so nothing
                         // after this line runs.
                         Response.End();
                     }
                     else{
-                        bool success = false;
                         Response.ContentType = "application/json";
-                        string jsonResponse = ser.Serialize(new { Success = success });
+                        string jsonResponse = ser.Serialize(new { Success = false });
                         Response.Write(jsonResponse);
                         Response.End();
                     }
@@ -216,16 +214,16 @@ namespace TwoFactorDll
             var ser = new JavaScriptSerializer();
             string txName = "Windows MFA Login for " + username;
            
-            bool fetchUserFromMelronix = ShouldFetchUserFromMelronix(username,selectedMethod);
-            var shouldFetchUserDataResp = new Dictionary<string, object>() { { "username", username } };
-            if (fetchUserFromMelronix){
+            bool shouldFetchUser = ShouldFetchUserFromMelronix(username,selectedMethod);
+            var userData = new Dictionary<string, object>() { { "username", username } };
+            if (shouldFetchUser){
                 var melronixUserResp = FetchUserFromMelroNix(username);
                 if (melronixUserResp == null) {
                     return ser.Serialize(new { Status = "FAILED", Message = "500: An error occurred while challenging the user." });
                 }
-                shouldFetchUserDataResp = ser.Deserialize<Dictionary<string, object>>(melronixUserResp);
+                userData = ser.Deserialize<Dictionary<string, object>>(melronixUserResp);
                 //for KBA and EMAIL.
-                username = (string)shouldFetchUserDataResp["username"];
+                username = (string)userData["username"];
             }
             string customerID = ConfigurationManager.AppSettings["CustomerID"];
             var requestBody = new Dictionary<string, object>() { { "customerKey", customerID }, { "authType", selectedMethod }, { "transactionName", txName } };
@@ -233,27 +231,27 @@ namespace TwoFactorDll
             switch (selectedMethod){
                 case "SMS":
                 case "OUT OF BAND SMS":
-                    requestBody["phone"] = shouldFetchUserDataResp["phone"];
+                    requestBody["phone"] = userData["phone"];
                     break;
                 case "EMAIL":
                 case "OUT OF BAND EMAIL":
-                    requestBody["email"] = shouldFetchUserDataResp["email"];
+                    requestBody["email"] = userData["email"];
                     break;
                 case "ALTERNATE EMAIL":
                     requestBody["username"] = username;
-                    requestBody["alternateEmail"] = shouldFetchUserDataResp["alternateEmail"];
+                    requestBody["alternateEmail"] = userData["alternateEmail"];
                     break;
                 case "KBA":
                 case "PUSH NOTIFICATIONS":
                 case "DISPLAY TOKEN":
                 case "SMS AND EMAIL":
-                    requestBody["username"] = shouldFetchUserDataResp["email"];
+                    requestBody["username"] = userData["email"];
                     break;
                 case "MOBILE AUTHENTICATION":
-                    requestBody["username"] = shouldFetchUserDataResp["email"];
+                    requestBody["username"] = userData["email"];
                     break;
                 default:
-                    requestBody["username"] = shouldFetchUserDataResp["username"];
+                    requestBody["username"] = userData["username"];
                     break;
             }
             var requestData = ser.Serialize(requestBody);
@@ -342,17 +340,16 @@ namespace TwoFactorDll
 
             string remoteUrl = baseUrl + "/rest/mobile/poll";
             
-            var FETCH_USER = FetchUserFromMelroNix(username);
-            var shouldFetchUserDataResp = new Dictionary<string, object>() { { "username", username } };
+            var melronixUserResp = FetchUserFromMelroNix(username);
             
             // A failed lookup answers the poll with Success false.
-            if (FETCH_USER == null) {
+            if (melronixUserResp == null) {
                 return ser.Serialize(new { Success = false, Message = "500: An error occurred while challenging the user." });
             }
-            shouldFetchUserDataResp = ser.Deserialize<Dictionary<string, object>>(FETCH_USER);
+            var userData = ser.Deserialize<Dictionary<string, object>>(melronixUserResp);
 
             // An email that is missing or null is sent as an empty user key.
-            string requestData = ser.Serialize(new Dictionary<string, object>() { { "customerKey", customerID }, { "userKey", shouldFetchUserDataResp["email"]?.ToString() ?? "" } });
+            string requestData = ser.Serialize(new Dictionary<string, object>() { { "customerKey", customerID }, { "userKey", userData["email"]?.ToString() ?? "" } });
             
             var response = CallMelroNixAPI(remoteUrl, requestData);
 
@@ -393,16 +390,16 @@ namespace TwoFactorDll
                 string hash = "";
                 using (SHA512 sha512hash = SHA512.Create())
                 {
-                    byte[] getHash = Encoding.UTF8.GetBytes(stringToHash);
-                    byte[] byteData = sha512hash.ComputeHash(getHash);
-                    hash = BitConverter.ToString(byteData).Replace("-", string.Empty);
+                    byte[] inputBytes = Encoding.UTF8.GetBytes(stringToHash);
+                    byte[] hashBytes = sha512hash.ComputeHash(inputBytes);
+                    hash = BitConverter.ToString(hashBytes).Replace("-", string.Empty);
                 }
                 myReq.Headers.Add("Customer-Key", customerID);
                 myReq.Headers.Add("Timestamp", timestamp.ToString());
                 myReq.Headers.Add("Authorization", hash);
-                using (var streamWriter = myReq.GetRequestStream())
+                using (var requestStream = myReq.GetRequestStream())
                 {
-                    using (var sw = new StreamWriter(streamWriter, new UTF8Encoding(false)))
+                    using (var sw = new StreamWriter(requestStream, new UTF8Encoding(false)))
                     {
                         sw.Write(DATA);
                     }
@@ -428,9 +425,9 @@ namespace TwoFactorDll
                             var ser = new JavaScriptSerializer();
                             // Deserialize the JSON string into an object
                             dynamic deserializedObject = ser.DeserializeObject(result);
-                            // Serialize the object back into a beautified JSON string
-                            string jsbeautifiedString = ser.Serialize(deserializedObject);
-                            return jsbeautifiedString;
+                            // Serialize the object back into a JSON string
+                            string jsonString = ser.Serialize(deserializedObject);
+                            return jsonString;
                         }
                     }
                 }

@@ -152,7 +152,7 @@ namespace TwoFactorDll
         {
             login_required();
 
-            if (Request.Cookies["SessionId"] != null && (String)(Session["SMSTOKEN"]) == ("SMS_AUTH"))
+            if (Request.Cookies["SessionId"] != null && (string)Session["SMSTOKEN"] == "SMS_AUTH")
             {
               SafeRedirect("../en-US/default.aspx");
             }
@@ -163,8 +163,8 @@ namespace TwoFactorDll
                 return;
               }
             string userName = (string)Session["DomainUserName"];
-            string[] DomainName = userName.Split('\\');
-            userName = DomainName[1];
+            string[] usernameParts = userName.Split('\\');
+            userName = usernameParts[1];
             
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             if (Request.QueryString["status"] == "polling")
@@ -174,14 +174,14 @@ namespace TwoFactorDll
                 Dictionary<string, dynamic> auth_data = serializer.Deserialize<Dictionary<string, dynamic>>(status);
                 if (auth_data["approved"])
                 {
-                    string guid1 = Guid.NewGuid().ToString();
+                    string guid = Guid.NewGuid().ToString();
 
-                    Session["SESSIONGUID"] = guid1;
+                    Session["SESSIONGUID"] = guid;
 
                     HttpCookie cookie = new HttpCookie("SessionId");
                     DateTime now = DateTime.Now;
 
-                    cookie.Value = guid1;
+                    cookie.Value = guid;
                     cookie.Expires = now.AddMinutes(480);
                     Response.Cookies.Add(cookie);
                     Session["SMSTOKEN"] = "SMS_AUTH";
@@ -303,38 +303,35 @@ namespace TwoFactorDll
           // Call the 'challenge' API
           // Get the base URL from the config file
           string baseUrl = ConfigurationManager.AppSettings["BaseUrl"];
-          string challengeURL = baseUrl + "/api/auth/challenge"; ;
+          string challengeURL = baseUrl + "/api/auth/challenge";
           string challengeResponse = CallMelroNixAPI(challengeURL, challengeBodyString);
           Dictionary<string, dynamic> challengeData = serializer.Deserialize<Dictionary<string, dynamic>>(challengeResponse);
 
 
           if (challengeData["status"] == null)
           {
-                var FAILED_Status = new { status = "FAILED", message = "500: An error occurred while challenging the user." };
-                return serializer.Serialize(FAILED_Status);
+                return serializer.Serialize(new { status = "FAILED", message = "500: An error occurred while challenging the user." });
             }
 
             if (challengeData["status"].ToString() != "SUCCESS")
           {
-                var FAILED_Status = new { status = challengeData["status"], message = "403: The strong authentication method you selected is not configured yet. Please configure it." };
-                return serializer.Serialize(FAILED_Status);
+                return serializer.Serialize(new { status = challengeData["status"], message = "403: The strong authentication method you selected is not configured yet. Please configure it." });
             }
             else
           {
-                object txIdUnivar = challengeData["txId"];
-                object authTypeUnivar = challengeData["authType"];
-                object statusUnivar = challengeData["status"];
-                object messageUnivar = challengeData["message"];
-                List<string> qUnivar;
-                if (selectedMethod == "KBA") qUnivar = new List<string>
+                object txId = challengeData["txId"];
+                object authType = challengeData["authType"];
+                object status = challengeData["status"];
+                object message = challengeData["message"];
+                List<string> questions;
+                if (selectedMethod == "KBA") questions = new List<string>
                 {
                     challengeData.ContainsKey("questions") && challengeData["questions"].Count > 0 ? challengeData["questions"][0]["question"].ToString() : null,
                     challengeData.ContainsKey("questions") && challengeData["questions"].Count > 1 ? challengeData["questions"][1]["question"].ToString() : null
                 };
-                else qUnivar = null;
-                object qrCodeUnivar = selectedMethod == "MOBILE AUTHENTICATION" ? challengeData["qrCode"] : null;
-                var cChallengeUserSuccessResponse = new { txId = txIdUnivar, authType = authTypeUnivar, status = statusUnivar, message = messageUnivar, questions = qUnivar, qrCode = qrCodeUnivar };
-                return serializer.Serialize(cChallengeUserSuccessResponse);
+                else questions = null;
+                object qrCode = selectedMethod == "MOBILE AUTHENTICATION" ? challengeData["qrCode"] : null;
+                return serializer.Serialize(new { txId, authType, status, message, questions, qrCode });
         }
 
         }
@@ -447,8 +444,8 @@ namespace TwoFactorDll
                 request.ContentType = "application/json";
 
                 // Generate the timestamp
-                TimeSpan timestamp = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
-                long timestampMs = (long)timestamp.TotalMilliseconds;
+                TimeSpan sinceEpoch = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+                long timestampMs = (long)sinceEpoch.TotalMilliseconds;
                 string timeStampVal = timestampMs.ToString();
 
                 // Create the plain text string

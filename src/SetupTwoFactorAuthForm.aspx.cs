@@ -222,8 +222,8 @@ namespace TwoFactorDll
         private void GetAllowed2FAMethods()
         {
             String userName = (String)Session["DomainUserName"];
-            String[] UserLogonName = userName.Split('\\');
-            username = UserLogonName[1];
+            String[] usernameParts = userName.Split('\\');
+            username = usernameParts[1];
 
             string customerKey = ConfigurationManager.AppSettings["CustomerID"];
             string baseUrl = ConfigurationManager.AppSettings["BaseUrl"];
@@ -231,9 +231,8 @@ namespace TwoFactorDll
             string apiKey = ConfigurationManager.AppSettings["ApiKey"];
 
             // Initialize JavaScript serializer
-            JavaScriptSerializer serializer1 = new JavaScriptSerializer();
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
             string apiEndpoint = "/api/admin/customer-options/getall";
-            List<string> methodsB = new List<string>();
             try
             {
 
@@ -244,20 +243,20 @@ namespace TwoFactorDll
                 // This sets TLS 1.2 for every later outgoing request in the process, not just this
                 // one.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                HttpWebRequest request1 = (HttpWebRequest)WebRequest.Create(requestUrl);
-                request1.Method = "GET";
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(requestUrl);
+                request.Method = "GET";
 
                 // Calculate time and Authorization.
                 var epochStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 TimeSpan timeSpan = DateTime.UtcNow - epochStart;
                 // The timestamp is milliseconds since the Unix epoch, taken in UTC.
-                long timestampTime = Convert.ToInt64(timeSpan.TotalMilliseconds);
+                long timestampMillis = Convert.ToInt64(timeSpan.TotalMilliseconds);
 
-                string timeStampTime = timestampTime.ToString();
+                string timestamp = timestampMillis.ToString();
                 // The signature is the SHA-512 of customer key, then timestamp, then API key,
                 // joined with no separators. The same timestamp must go in the Timestamp header,
                 // or the server's hash will not match.
-                string stringToHash = customerKey + timeStampTime + apiKey;
+                string stringToHash = customerKey + timestamp + apiKey;
 
                 string hashValue;
                 using (SHA512 sha512Hash = SHA512.Create())
@@ -269,15 +268,15 @@ namespace TwoFactorDll
                     hashValue = BitConverter.ToString(hashBytes).Replace("-", string.Empty);
                 }
 
-                request1.Headers.Add("Customer-Key", customerKey);
-                request1.Headers.Add("Timestamp", timeStampTime);
-                request1.Headers.Add("Authorization", hashValue);
+                request.Headers.Add("Customer-Key", customerKey);
+                request.Headers.Add("Timestamp", timestamp);
+                request.Headers.Add("Authorization", hashValue);
 
-                HttpWebResponse response1 = null;
+                HttpWebResponse response = null;
 
                 try
                 {
-                    response1 = (HttpWebResponse)request1.GetResponse();
+                    response = (HttpWebResponse)request.GetResponse();
                 }
                 catch (WebException webException) when (webException.Response != null)
                 {
@@ -286,41 +285,41 @@ namespace TwoFactorDll
                         throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 }
 
-                using (Stream stream = response1.GetResponseStream())
+                using (Stream stream = response.GetResponseStream())
                 {
                     if (stream != null)
                     {
                         using (StreamReader reader = new StreamReader(stream))
                         {
-                            string responseContentB = reader.ReadToEnd();
-                            string dataStringB;
-                            dynamic resultB = serializer1.DeserializeObject(responseContentB);
+                            string responseContent = reader.ReadToEnd();
+                            string enabledMethodsJson;
+                            dynamic customerOptions = serializer.DeserializeObject(responseContent);
                             List<string> methods = new List<string>();
                             // When the response has no ENDUSER_DEFAULT_2FA_AUTH_METHOD entry, the
                             // fixed list of methods below is used instead of
                             // ENDUSER_2FA_ENABLED_METHODS, so every method in it is offered.
-                            if (!resultB.ContainsKey("ENDUSER_DEFAULT_2FA_AUTH_METHOD") || resultB["ENDUSER_DEFAULT_2FA_AUTH_METHOD"] == null)
+                            if (!customerOptions.ContainsKey("ENDUSER_DEFAULT_2FA_AUTH_METHOD") || customerOptions["ENDUSER_DEFAULT_2FA_AUTH_METHOD"] == null)
                             {
                                 // Use the default 2FA methods
-                                dataStringB = "{\"voice_AUTHENTICATION\":true,\"mobile_AUTHENTICATION\":true,\"google_AUTHENTICATOR\":true,\"microsoft_AUTHENTICATOR\":true,\"out_OF_BAND_SMS\":true,\"push_NOTIFICATIONS\":true,\"authy_AUTHENTICATOR\":true,\"seamoon_DISPLAY_TOKEN\":true,\"out_OF_BAND_EMAIL\":true,\"phone_VERIFICATION\":true,\"hardware_TOKEN\":true,\"sms\":true,\"kba\":true,\"soft_TOKEN\":true,\"email\":true,\"sms_AND_EMAIL\":true}";
+                                enabledMethodsJson = "{\"voice_AUTHENTICATION\":true,\"mobile_AUTHENTICATION\":true,\"google_AUTHENTICATOR\":true,\"microsoft_AUTHENTICATOR\":true,\"out_OF_BAND_SMS\":true,\"push_NOTIFICATIONS\":true,\"authy_AUTHENTICATOR\":true,\"seamoon_DISPLAY_TOKEN\":true,\"out_OF_BAND_EMAIL\":true,\"phone_VERIFICATION\":true,\"hardware_TOKEN\":true,\"sms\":true,\"kba\":true,\"soft_TOKEN\":true,\"email\":true,\"sms_AND_EMAIL\":true}";
                             }
                             else
                             {
                                 // The value is read as a string. A non-string value here would
                                 // fail when it is assigned.
-                                dataStringB = resultB["ENDUSER_2FA_ENABLED_METHODS"];
+                                enabledMethodsJson = customerOptions["ENDUSER_2FA_ENABLED_METHODS"];
                             }
                             char escapeCharacter = '\\';
                             // The enabled-methods value comes back as a JSON string, so every
                             // backslash is stripped before it is parsed again as an object of
                             // method name to flag.
-                            dataStringB = dataStringB.Replace(escapeCharacter.ToString(), string.Empty);
-                            dynamic resultArrayB = serializer1.DeserializeObject(dataStringB);
+                            enabledMethodsJson = enabledMethodsJson.Replace(escapeCharacter.ToString(), string.Empty);
+                            dynamic enabledMethods = serializer.DeserializeObject(enabledMethodsJson);
                             // Options are appended in the order the keys come back from the
                             // service.
                             string twoFaOptions = "";
 
-                            foreach (KeyValuePair<string, object> kvp in resultArrayB)
+                            foreach (KeyValuePair<string, object> kvp in enabledMethods)
                             {
                                 // These two keys are never listed, whatever their flag says.
                                 if (kvp.Key == "seamoon_DISPLAY_TOKEN" || kvp.Key == "duo")
@@ -331,98 +330,98 @@ namespace TwoFactorDll
                                 // btnSubmit_Click compare against. For example "out_OF_BAND_SMS"
                                 // becomes "OUT OF BAND SMS" and "sms_AND_EMAIL" becomes "SMS AND
                                 // EMAIL".
-                                var convertedKeyB = kvp.Key.Replace("_", " ").ToUpper();
+                                var convertedKey = kvp.Key.Replace("_", " ").ToUpper();
                                 // A flag set to false leaves the method out of the list.
                                 // Convert.ToBoolean also accepts the strings "true" and "false".
-                                var valBool = Convert.ToBoolean(kvp.Value);
+                                var isEnabled = Convert.ToBoolean(kvp.Value);
                                 string name = "";
-                                if (valBool)
+                                if (isEnabled)
                                 {
-                                    methods.Add(convertedKeyB);
-                                    string InfoB = "";
-                                    string iconSrcB = "";
+                                    methods.Add(convertedKey);
+                                    string description = "";
+                                    string iconSrc = "";
                                     // This filter tints the icon. The two authenticator cases that
                                     // use their own coloured icons clear it.
                                     string filterStyle = "filter: brightness(0) saturate(100%) invert(48%) sepia(92%) saturate(1964%) hue-rotate(341deg) brightness(91%) contrast(86%);";
 
                                     // Assigning different icons and names based on the key
-                                    switch (convertedKeyB)
+                                    switch (convertedKey)
                                     {
 
                                         case "EMAIL":
                                             name = "OTP over Email";
-                                            iconSrcB = "images/email-icon.png";
-                                            InfoB = "You receive an email containing a 6-8 digit numeric key which you need to enter";
+                                            iconSrc = "images/email-icon.png";
+                                            description = "You receive an email containing a 6-8 digit numeric key which you need to enter";
                                             break;
                                         case "OUT OF BAND EMAIL":
                                             name = "Email link";
-                                            iconSrcB = "images/link-icon.png";
-                                            InfoB = "You receive an email with link which you need to click to ACCEPT | DENY the transaction";
+                                            iconSrc = "images/link-icon.png";
+                                            description = "You receive an email with link which you need to click to ACCEPT | DENY the transaction";
                                             break;
                                         case "GOOGLE AUTHENTICATOR":
                                             name = "Google Authenticator";
-                                            iconSrcB = "images/google-icon.png";
-                                            InfoB = "You need to enter 6 digit passcode generated by Google Authenticator app";
+                                            iconSrc = "images/google-icon.png";
+                                            description = "You need to enter 6 digit passcode generated by Google Authenticator app";
                                             filterStyle = ""; // No filter for this icon
                                             break;
                                         case "KBA":
                                             name = "Security Question";
-                                            iconSrcB = "images/question-icon.png";
-                                            InfoB = "You need to answer some knowledge based security questions which are only known to you to authenticate yourself";
+                                            iconSrc = "images/question-icon.png";
+                                            description = "You need to answer some knowledge based security questions which are only known to you to authenticate yourself";
                                             break;
                                         case "AUTHY AUTHENTICATOR":
                                             name = "Authy Authenticator";
-                                            iconSrcB = "images/authy-icon.png";
-                                            InfoB = "You need to enter 6 digit passcode generated by Authy Authenticator app";
+                                            iconSrc = "images/authy-icon.png";
+                                            description = "You need to enter 6 digit passcode generated by Authy Authenticator app";
                                             break;
                                         case "MICROSOFT AUTHENTICATOR":
                                             name = "Microsoft Authenticator";
-                                            iconSrcB = "images/windows-icon.png";
-                                            InfoB = "You need to enter 6 digit passcode generated by Microsoft Authenticator app";
+                                            iconSrc = "images/windows-icon.png";
+                                            description = "You need to enter 6 digit passcode generated by Microsoft Authenticator app";
                                             filterStyle = ""; // No filter for this icon
                                             break;
                                         case "OUT OF BAND SMS":
                                             name = "SMS link";
-                                            iconSrcB = "images/link-icon.png";
-                                            InfoB = "You receive an sms with link, which you need to click to ACCEPT | DENY to complete the transaction";
+                                            iconSrc = "images/link-icon.png";
+                                            description = "You receive an sms with link, which you need to click to ACCEPT | DENY to complete the transaction";
                                             break;
                                         case "MOBILE AUTHENTICATION":
                                             name = "QR Code Authentication";
-                                            iconSrcB = "images/melronix-authenticator-icon.png";
-                                            InfoB = "You need to scan the barcode from your mobile using the melroNix Authenticator app";
+                                            iconSrc = "images/melronix-authenticator-icon.png";
+                                            description = "You need to scan the barcode from your mobile using the melroNix Authenticator app";
                                             break;
                                         case "PUSH NOTIFICATIONS":
                                             name = "Push Notification";
-                                            iconSrcB = "images/push-icon.png";
-                                            InfoB = "You receive a push notification on the MFA-Authenticator App by melroNix which you need to ACCEPT | DENY";
+                                            iconSrc = "images/push-icon.png";
+                                            description = "You receive a push notification on the MFA-Authenticator App by melroNix which you need to ACCEPT | DENY";
                                             break;
                                         case "SOFT TOKEN":
                                             name = "Soft Token";
-                                            iconSrcB = "images/soft-token-icon.png";
-                                            InfoB = "You need to enter the 6-8 numeric key from the MFA-Authenticator App by melroNix to complete the MFA challenge";
+                                            iconSrc = "images/soft-token-icon.png";
+                                            description = "You need to enter the 6-8 numeric key from the MFA-Authenticator App by melroNix to complete the MFA challenge";
                                             break;
                                         case "SMS AND EMAIL":
                                             name = "OTP over SMS and Email";
-                                            iconSrcB = "images/email-sms-icon.png";
-                                            InfoB = "You receive an sms and an email containing a numeric key which you need to enter";
+                                            iconSrc = "images/email-sms-icon.png";
+                                            description = "You receive an sms and an email containing a numeric key which you need to enter";
                                             break;
                                         case "SMS":
                                             name = "OTP over SMS";
-                                            iconSrcB = "images/message-icon.png";
-                                            InfoB = "You receive an SMS containing a 6-8 numeric key which you need to enter to authenticate yourself";
+                                            iconSrc = "images/message-icon.png";
+                                            description = "You receive an SMS containing a 6-8 numeric key which you need to enter to authenticate yourself";
                                             break;
 
                                         // An enabled key with no case here still gets an option,
                                         // with an empty name, icon and description.
                                         default:
-                                            iconSrcB = "";
-                                            InfoB = "";
+                                            iconSrc = "";
+                                            description = "";
                                             break;
                                     }
 
                                     // Add the option with the selected 2FA method in the onclick
-                                   twoFaOptions += "<a href='javascript:void(0)' class='method-option' onclick='selectMethod(\"" + convertedKeyB + "\")'><div class='icon'><img src='" + iconSrcB + "' alt='" + name + " icon' class='method-icon' style='" + filterStyle + "' /></div><div class='text-content'><h4>" +
-                                name + "</h4><p>" + InfoB + "</p></div><div class='arrow'><img src='images/next-icon.png' alt='arrow icon' class='arrow-icon'/></div></a>";
+                                   twoFaOptions += "<a href='javascript:void(0)' class='method-option' onclick='selectMethod(\"" + convertedKey + "\")'><div class='icon'><img src='" + iconSrc + "' alt='" + name + " icon' class='method-icon' style='" + filterStyle + "' /></div><div class='text-content'><h4>" +
+                                name + "</h4><p>" + description + "</p></div><div class='arrow'><img src='images/next-icon.png' alt='arrow icon' class='arrow-icon'/></div></a>";
 
                                 }
 
@@ -462,8 +461,8 @@ namespace TwoFactorDll
 
             // The response is expected to be a JSON object with a "status" member. Only "SUCCESS"
             // returns the user data.
-            JavaScriptSerializer serializer1 = new JavaScriptSerializer();
-            var responseDictionary = serializer1.Deserialize<Dictionary<string, object>>(responseContent);
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            var responseDictionary = serializer.Deserialize<Dictionary<string, object>>(responseContent);
 
             // Check the standard status response from melroNix
             if (responseDictionary["status"] == null)
@@ -474,7 +473,7 @@ namespace TwoFactorDll
             else if (responseDictionary["status"].ToString() == "SUCCESS")
             {
                 // User exists in melroNix
-                return serializer1.Serialize(responseDictionary);
+                return serializer.Serialize(responseDictionary);
             }
 
             // Any status other than SUCCESS gives null.
@@ -492,16 +491,16 @@ namespace TwoFactorDll
                 // The request is signed in the same way as GetAllowed2FAMethods: SHA-512 of
                 // customer key, timestamp in milliseconds and API key.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                HttpWebRequest request1 = (HttpWebRequest)WebRequest.Create(URL);
-                request1.Method = "POST";
-                request1.ContentType = "application/json";
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(URL);
+                request.Method = "POST";
+                request.ContentType = "application/json";
 
                 // Generate time and signature for the client request.
                 var epochStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 TimeSpan timeSpan = DateTime.UtcNow - epochStart;
-                long timestampTime = Convert.ToInt64(timeSpan.TotalMilliseconds);
-                string timeStampTime = timestampTime.ToString();
-                string stringToHash = customerKey + timeStampTime + apiKey;
+                long timestampMillis = Convert.ToInt64(timeSpan.TotalMilliseconds);
+                string timestamp = timestampMillis.ToString();
+                string stringToHash = customerKey + timestamp + apiKey;
 
                 string hashValue;
                 using (SHA512 sha512Hash = SHA512.Create())
@@ -511,12 +510,12 @@ namespace TwoFactorDll
                     hashValue = BitConverter.ToString(hashBytes).Replace("-", string.Empty);
                 }
 
-                request1.Headers.Add("Customer-Key", customerKey);
-                request1.Headers.Add("Timestamp", timeStampTime);
-                request1.Headers.Add("Authorization", hashValue);
+                request.Headers.Add("Customer-Key", customerKey);
+                request.Headers.Add("Timestamp", timestamp);
+                request.Headers.Add("Authorization", hashValue);
 
                 // Encode the JSON data and include it in the body
-                using (Stream stream = request1.GetRequestStream())
+                using (Stream stream = request.GetRequestStream())
                 {
                     // The body is written as UTF-8, without a byte order mark.
                     using (StreamWriter writer = new StreamWriter(stream, new UTF8Encoding(false)))
@@ -525,11 +524,11 @@ namespace TwoFactorDll
                     }
                 }
 
-                HttpWebResponse response1 = null;
+                HttpWebResponse response = null;
 
                 try
                 {
-                    response1 = (HttpWebResponse)request1.GetResponse();
+                    response = (HttpWebResponse)request.GetResponse();
                 }
                 catch (WebException webException) when (webException.Response != null)
                 {
@@ -538,19 +537,19 @@ namespace TwoFactorDll
                         throw new WebException(webException.Message + " " + errorReader.ReadToEnd(), webException);
                 }
 
-                using (Stream stream = response1.GetResponseStream())
+                using (Stream stream = response.GetResponseStream())
                 {
                     if (stream != null)
                     {
                         using (StreamReader reader = new StreamReader(stream))
                         {
                             string responseContent = reader.ReadToEnd();
-                            JavaScriptSerializer serializer1 = new JavaScriptSerializer();
-                            object result = serializer1.DeserializeObject(responseContent);
+                            JavaScriptSerializer serializer = new JavaScriptSerializer();
+                            object result = serializer.DeserializeObject(responseContent);
                             // The response is parsed and serialised again, so the caller gets JSON
                             // re-encoded by JavaScriptSerializer rather than the raw text.
-                            string resultArray = serializer1.Serialize(result);
-                            return resultArray;
+                            string resultJson = serializer.Serialize(result);
+                            return resultJson;
                         }
                     }
                 }

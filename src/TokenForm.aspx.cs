@@ -64,8 +64,8 @@ namespace TwoFactorDll
 
             string method = Request.QueryString["method"];
             string username = (string)Session["DomainUserName"];
-            String[] splitting = username.Split(new Char[] { '\\' });
-            username = splitting[1];
+            String[] usernameParts = username.Split(new Char[] { '\\' });
+            username = usernameParts[1];
 
 
             string otp = otpDigit1.Text + otpDigit2.Text + otpDigit3.Text + otpDigit4.Text + otpDigit5.Text + otpDigit6.Text;
@@ -219,8 +219,8 @@ namespace TwoFactorDll
             else
             {
                 string username = (string)Session["DomainUserName"];
-                String[] splitting = username.Split(new Char[] { '\\' });
-                username = splitting[1];
+                String[] usernameParts = username.Split(new Char[] { '\\' });
+                username = usernameParts[1];
 
 
                 if (Request.QueryString["method"] != null)
@@ -237,15 +237,15 @@ namespace TwoFactorDll
                             break;
                         case "MICROSOFT AUTHENTICATOR":                            
                             lblSmsToken.Text = "Please enter the 6 digit code generated on your Microsoft authenticator app.";
-                            lblTokenTitle.Text = (string)method;
+                            lblTokenTitle.Text = method;
                             break;
                         case "GOOGLE AUTHENTICATOR":                            
                             lblSmsToken.Text = "Please enter the 6 digit code generated on your Google authenticator app.";
-                            lblTokenTitle.Text = (string)method;
+                            lblTokenTitle.Text = method;
                             break;
                         case "AUTHY AUTHENTICATOR":
                             lblSmsToken.Text = "Please enter the 6 digit code generated on your Authy authenticator app.";
-                            lblTokenTitle.Text = (string)method;
+                            lblTokenTitle.Text = method;
                             break;
                     }
                 }
@@ -260,7 +260,7 @@ namespace TwoFactorDll
 
             Session["txId"] = dict.ContainsKey("txId") ? dict["txId"] : null; // none when the challenge failed
             lblSmsToken.Text = (string)dict["message"];
-            lblTokenTitle.Text = (string)method;
+            lblTokenTitle.Text = method;
         }
 
         public string ChallengeUser(string username, string selectedMethod)
@@ -488,8 +488,7 @@ namespace TwoFactorDll
                 request.ContentType = "application/json";
 
                 // Calculate timestamp
-                double tempDouble = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
-                long timestampInMillis = (long)tempDouble;
+                long timestampInMillis = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
                 String timestampInMillisString = timestampInMillis.ToString();
 
                 // Calculate hashing of customer id, timestamp and secret key

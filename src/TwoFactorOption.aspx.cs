@@ -213,16 +213,9 @@ namespace TwoFactorDll
         private void BeginAuthentication()
         {
         
-            JavaScriptSerializer serializer1 = new JavaScriptSerializer();
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
             string[] domainUser = ((string)Session["DomainUserName"]).Split('\\');
             username = domainUser[1];
-            Dictionary<string, object> data = new Dictionary<string, object>()
-            {
-                {
-                    "username",
-                    username
-                }
-            };
             string userDetails = FetchUserFromMelroNix(username);
             // If the user lookup failed, userDetails is null here: say so, and offer no methods.
             if (userDetails == null)
@@ -230,13 +223,13 @@ namespace TwoFactorDll
                 Session["Message"] = "500: An error occurred while challenging the user.";
                 return;
             }
-            data = serializer1.Deserialize<Dictionary<string, object>>(userDetails);
+            Dictionary<string, object> data = serializer.Deserialize<Dictionary<string, object>>(userDetails);
     
             if ((string)data["status"] == "SUCCESS")
             {
-                ArrayList data1 = (System.Collections.ArrayList)data["users"];
+                ArrayList users = (ArrayList)data["users"];
                 // Only the first returned user is used; an empty "users" list throws.
-                Dictionary<string, object> user = (Dictionary<string, object>)data1[0];
+                Dictionary<string, object> user = (Dictionary<string, object>)users[0];
                 bool enforce2FA = (bool)user["enforce_2faOnNextLogin"];
                 if (enforce2FA)
                 {
@@ -254,7 +247,7 @@ namespace TwoFactorDll
                 string getPolicyURL = baseUrl + "/api/admin/policy/get";
 
                 string response = CallMelroNixAPI(getPolicyURL, postData);
-                Dictionary<string, object> responseJson = serializer1.Deserialize<Dictionary<string, object>>(response);
+                Dictionary<string, object> responseJson = serializer.Deserialize<Dictionary<string, object>>(response);
                 if (!responseJson.ContainsKey("secondFactorEnabled")) // the policy lookup failed
                 {
                     Session["Message"] = "500: An error occurred while challenging the user.";
