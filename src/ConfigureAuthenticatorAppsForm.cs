@@ -44,8 +44,8 @@ namespace TwoFactorDll
             string selectedMethod = Request.QueryString["method"];
             // Get the user
             string username = (string)Session["DomainUserName"];
-            string[] usernameWithDomain = username.Split('\\');
-            username = usernameWithDomain[1];
+            string[] usernameParts = username.Split('\\');
+            username = usernameParts[1];
             // Retrieve the typed otp
             string otp = txtPasscode.Text;
             // Validate the passcode
@@ -84,8 +84,8 @@ namespace TwoFactorDll
             var selectedMethod = Request.QueryString["method"];
             // Get the username
             string username = (string)Session["DomainUserName"];
-            string[] usernameWithDomain = username.Split('\\');
-            username = usernameWithDomain[1];
+            string[] usernameParts = username.Split('\\');
+            username = usernameParts[1];
             // Need to call update api to set values in the user profile.
             var userResponse = ConfigureUser(username, selectedMethod, "");
 
@@ -97,7 +97,7 @@ namespace TwoFactorDll
                 HttpCookie cookie = new HttpCookie("SessionId");
                 DateTime now = DateTime.Now;
                 cookie.Value = sessionId;
-                cookie.Expires = now.AddMinutes(Convert.ToDouble(480));
+                cookie.Expires = now.AddMinutes(480);
                 Response.Cookies.Add(cookie);
                 Session["SMSTOKEN"] = "SMS_AUTH";
                 SafeRedirect("../en-US/default.aspx");
@@ -132,10 +132,10 @@ namespace TwoFactorDll
                 username = (string)user["username"];
             }
             Dictionary<string, object> updateBody = new Dictionary<string, object>();
-            updateBody["customerKey"] = Convert.ToString(CUSTOMERID);
+            updateBody["customerKey"] = CUSTOMERID;
             updateBody["username"] = Convert.ToString(user["email"]);
-            updateBody["authType"] = Convert.ToString(selectedMethod);
-            updateBody["phone"] = Convert.ToString(phone);
+            updateBody["authType"] = selectedMethod;
+            updateBody["phone"] = phone;
             updateBody["enforce2faOnNextLogin"] = "false";
             var melroNixUpdatePostData = serializer.Serialize(updateBody);
             var response = CallMelroNixAPI(melronixUpdateUserUrl, melroNixUpdatePostData);
@@ -201,14 +201,14 @@ namespace TwoFactorDll
 
             UriBuilder hostAdjustedBuilder = new UriBuilder(request.Url);
 
-            string[] hosts = request.Headers["Host"].Split(':');
+            string[] hostParts = request.Headers["Host"].Split(':');
 
-            string newHost = hosts[0];
+            string newHost = hostParts[0];
             hostAdjustedBuilder.Host = newHost;
 
-            string NewPort = hosts.Length > 1 ? hosts[1] : "";
+            string portString = hostParts.Length > 1 ? hostParts[1] : "";
             int hostPort;
-            if (int.TryParse(NewPort, out hostPort))
+            if (int.TryParse(portString, out hostPort))
                 hostAdjustedBuilder.Port = hostPort;
 
             return hostAdjustedBuilder.Uri;
@@ -277,8 +277,8 @@ namespace TwoFactorDll
 
                 // Extract the selectedMethod from the query params
                 var username = (string)Session["DomainUserName"];
-                string[] usernameWithDomain = username.Split('\\');
-                username = usernameWithDomain[1];
+                string[] usernameParts = username.Split('\\');
+                username = usernameParts[1];
                 var selectedMethod = Request.QueryString["method"];
                 var serializer = new JavaScriptSerializer();
                 var response = configureQR(username, selectedMethod);
@@ -348,7 +348,7 @@ namespace TwoFactorDll
             }
             var apiUrl = BASEURL + "/api/auth/google-auth-secret";
             Dictionary<string, object> qrBody = new Dictionary<string, object>();
-            qrBody["customerKey"] = Convert.ToString(CUSTOMERID);
+            qrBody["customerKey"] = CUSTOMERID;
             qrBody["username"] = Convert.ToString(user["email"]);
             var apiPostData = serializer.Serialize(qrBody);
             var response = CallMelroNixAPI(apiUrl, apiPostData);
@@ -364,7 +364,7 @@ namespace TwoFactorDll
             return serializer.Serialize(statusDetails);
 
         }
-        public string ValidateOtp(string otp, string username, string qRSecret, string selectedMethod)
+        public string ValidateOtp(string otp, string username, string qrSecret, string selectedMethod)
         {
             var serializer = new JavaScriptSerializer();
             var BASEURL = ConfigurationManager.AppSettings["BaseUrl"];
@@ -386,7 +386,7 @@ namespace TwoFactorDll
             Dictionary<string, object> body = new Dictionary<string, object>() { { "otpToken", otp } };
             body["customerKey"] = CUSTOMERID;
             body["username"] = user["email"];
-            body["secret"] = qRSecret;
+            body["secret"] = qrSecret;
             body["authenticatorType"] = selectedMethod;
             var apiPostData = serializer.Serialize(body);
             var response = CallMelroNixAPI(apiUrl, apiPostData);
@@ -416,8 +416,8 @@ namespace TwoFactorDll
             var BASEURL = ConfigurationManager.AppSettings["BaseUrl"];
             var serializer = new JavaScriptSerializer();
             Dictionary<string, object> getBody = new Dictionary<string, object>();
-            getBody["customerKey"] = Convert.ToString(CUSTOMERID);
-            getBody["username"] = Convert.ToString(username);
+            getBody["customerKey"] = CUSTOMERID;
+            getBody["username"] = username;
             var data = serializer.Serialize(getBody);
             var url = BASEURL + "/api/admin/users/get";
 
@@ -455,8 +455,8 @@ namespace TwoFactorDll
                 string hashValue;
                 using (var sha512 = SHA512.Create())
                 {
-                    var sha512Bytes = Encoding.UTF8.GetBytes(stringToHash);
-                    var hashBytes = sha512.ComputeHash(sha512Bytes);
+                    var inputBytes = Encoding.UTF8.GetBytes(stringToHash);
+                    var hashBytes = sha512.ComputeHash(inputBytes);
 
                     hashValue = BitConverter.ToString(hashBytes).Replace("-", string.Empty);
                 }

@@ -135,11 +135,11 @@ namespace TwoFactorDll
             string[] splitString = userName.Split('\\');
             userName = splitString[1]; // The second element contains the user name
 
-            String user_2fa_result = ConfigureUser(userName, userVerificationMethod, "");
-            var challangeResponse = serializer.Deserialize<dynamic>(user_2fa_result);
-            if (challangeResponse["Success"].ToString() != "SUCCESS") // the method was not stored
+            String configureResult = ConfigureUser(userName, userVerificationMethod, "");
+            var configureResponse = serializer.Deserialize<dynamic>(configureResult);
+            if (configureResponse["Success"].ToString() != "SUCCESS") // the method was not stored
             {
-                onValidationFailed(challangeResponse);
+                onValidationFailed(configureResponse);
                 return;
             }
 
@@ -327,8 +327,8 @@ namespace TwoFactorDll
             // If the method matches, call FetchUserFromMelroNix
             if (shouldFetchUser)
             {
-                String dbUser = FetchUserFromMelroNix(username);
-                if (dbUser == null) // the user lookup failed
+                String fetchedUser = FetchUserFromMelroNix(username);
+                if (fetchedUser == null) // the user lookup failed
                 {
                     return serializer.Serialize(new
                     {
@@ -336,7 +336,7 @@ namespace TwoFactorDll
                         Message = $"500: An Error Occurred while validating OTP. Please contact your administrator"
                     });
                 }
-                user = serializer.Deserialize<dynamic>(dbUser); // recreating user
+                user = serializer.Deserialize<dynamic>(fetchedUser); // recreating user
                 username = (string)user["username"];
             }
 
@@ -347,14 +347,14 @@ namespace TwoFactorDll
                 { "questionAnswerList", answers }
             };
 
-            string DATA2 = serializer.Serialize(melronixCredentials);
+            string registerData = serializer.Serialize(melronixCredentials);
 
 
-            String challengeResult = CallMelroNixAPI(API_URL, DATA2);
+            String registerResult = CallMelroNixAPI(API_URL, registerData);
 
-            var challengeDetails = serializer.Deserialize<dynamic>(challengeResult);
+            var registerDetails = serializer.Deserialize<dynamic>(registerResult);
 
-            if (challengeDetails["status"] == null) // if status is null
+            if (registerDetails["status"] == null) // if status is null
             {
                 return serializer.Serialize(new
                 {
@@ -363,7 +363,7 @@ namespace TwoFactorDll
                 });
             }
 
-            if (challengeDetails["status"].ToString() != "SUCCESS")
+            if (registerDetails["status"].ToString() != "SUCCESS")
             {
                 return serializer.Serialize(new
                 {
@@ -442,8 +442,8 @@ namespace TwoFactorDll
                 request.ContentType = "application/json";
 
                 // Generate current timestamp and authentication headers
-                TimeSpan timevar = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                long milliseconds = (long)timevar.TotalMilliseconds;
+                TimeSpan sinceEpoch = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                long milliseconds = (long)sinceEpoch.TotalMilliseconds;
                 String stringToHash = customerId + milliseconds.ToString() + apiKey;
 
                 String hashValue;

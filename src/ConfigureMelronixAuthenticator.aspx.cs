@@ -169,15 +169,15 @@ namespace TwoFactorDll
 
             if (Request.QueryString["status"] == "polling")
             {
-                string polling_result = callPolling(userName, (String)Session["txId"]);
-                var pollingResponse = serializer.Deserialize<dynamic>(polling_result);
+                string pollingResultJson = callPolling(userName, (String)Session["txId"]);
+                var pollingResponse = serializer.Deserialize<dynamic>(pollingResultJson);
 
                 if (pollingResponse["Success"])
                 {
-                    String user_2fa_result = ConfigureUser(userName, selectedMethod, "");
-                    var challangeResponse = serializer.Deserialize<dynamic>(user_2fa_result);
+                    String configureResult = ConfigureUser(userName, selectedMethod, "");
+                    var configureResponse = serializer.Deserialize<dynamic>(configureResult);
 
-                    if (challangeResponse["Success"].ToString() == "SUCCESS")
+                    if (configureResponse["Success"].ToString() == "SUCCESS")
                     {
                         //create session
                         string sessionGUID = Guid.NewGuid().ToString();
@@ -193,10 +193,8 @@ namespace TwoFactorDll
                         //set session variable
                         Session["SMSTOKEN"] = "SMS_AUTH";
 
-                        // Set the response value to true
-                        bool success = true;
                         Response.ContentType = "application/json";
-                        string responseJson = serializer.Serialize(new { Success = success });
+                        string responseJson = serializer.Serialize(new { Success = true });
                         Response.Write(responseJson);
 
                         // End the response to avoid further rendering/redirection
@@ -206,18 +204,15 @@ namespace TwoFactorDll
 
                     // The app is registered but the method was not stored: answer the poll, not with the page
                     Response.ContentType = "application/json";
-                    Response.Write(serializer.Serialize(new { Success = false, Message = challangeResponse["Message"] }));
+                    Response.Write(serializer.Serialize(new { Success = false, Message = configureResponse["Message"] }));
                     Response.End();
                     return;
                 }
                 else
                 {
-                    // Set the response value to false
-                    bool success = false;
-
                     // Serialize the response
                     Response.ContentType = "application/json";
-                    string responseJson = serializer.Serialize(new { Success = success });
+                    string responseJson = serializer.Serialize(new { Success = false });
                     Response.Write(responseJson);
 
                     // End the response to avoid further rendering/redirection
@@ -227,16 +222,16 @@ namespace TwoFactorDll
             }
 
             //fetch qr code
-            String result = getQrCodeForRegestration(userName);
-            var findQr = serializer.Deserialize<dynamic>(result);
-            if (!findQr.ContainsKey("qrCode")) // the registration failed: show why
+            String result = getQrCodeForRegistration(userName);
+            var qrResponse = serializer.Deserialize<dynamic>(result);
+            if (!qrResponse.ContainsKey("qrCode")) // the registration failed: show why
             {
-                Session["Message"] = findQr["Message"];
+                Session["Message"] = qrResponse["Message"];
                 return;
             }
 
-            Session["QR"] = findQr["qrCode"];
-            Session["txId"] = findQr["txId"];
+            Session["QR"] = qrResponse["qrCode"];
+            Session["txId"] = qrResponse["txId"];
 
             string qrCodeHtml = string.Format(
              "<img class='qr-code' src='data:image/png;base64,{0}' alt='QR Code' />",
@@ -306,7 +301,7 @@ namespace TwoFactorDll
                 Success = details["status"]
             });
         }
-        public string getQrCodeForRegestration(string username)
+        public string getQrCodeForRegistration(string username)
         {
             // Create a JavaScriptSerializer for both serialization and deserialization
             JavaScriptSerializer serializer = new JavaScriptSerializer();
@@ -324,8 +319,8 @@ namespace TwoFactorDll
             // If the method matches, call FetchUserFromMelroNix
             if (shouldFetchUser)
             {
-                String dbUser = FetchUserFromMelroNix(username);
-                if (dbUser == null) // the user lookup failed
+                String fetchedUser = FetchUserFromMelroNix(username);
+                if (fetchedUser == null) // the user lookup failed
                 {
                     return serializer.Serialize(new
                     {
@@ -333,7 +328,7 @@ namespace TwoFactorDll
                         Message = $"500: An error occurred while challenging the user."
                     });
                 }
-                user = serializer.Deserialize<dynamic>(dbUser); // recreating user
+                user = serializer.Deserialize<dynamic>(fetchedUser); // recreating user
                 username = (string)user["username"];
             }
 
@@ -469,8 +464,8 @@ namespace TwoFactorDll
                 request.ContentType = "application/json";
 
                 // Generate current timestamp and authentication headers
-                TimeSpan timevar = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                long milliseconds = (long)timevar.TotalMilliseconds;
+                TimeSpan sinceEpoch = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                long milliseconds = (long)sinceEpoch.TotalMilliseconds;
                 String stringToHash = customerId + milliseconds.ToString() + apiKey;
 
                 String hashValue;

@@ -48,8 +48,8 @@ namespace TwoFactorDll
         protected void btnSendLink_Click(object sender, EventArgs e) {
             var serializer = new JavaScriptSerializer();
             string currSessionuserid = (string)Session["DomainUserName"];
-            string[] str1 = currSessionuserid.Split('\\');
-            currSessionuserid = str1[1];
+            string[] usernameParts = currSessionuserid.Split('\\');
+            currSessionuserid = usernameParts[1];
             // Validate method
             if (Request.QueryString["method"] != null) {
                 string method = Request.QueryString["method"];
@@ -242,8 +242,8 @@ namespace TwoFactorDll
 
                 string method = Request.QueryString["method"];
                 string currSessionuserid = (string)Session["DomainUserName"];
-                string[] str1 = currSessionuserid.Split('\\');
-                currSessionuserid = str1[1];
+                string[] usernameParts = currSessionuserid.Split('\\');
+                currSessionuserid = usernameParts[1];
                 var serializer = new JavaScriptSerializer();
 
                 // Handle polling separately
@@ -261,7 +261,7 @@ namespace TwoFactorDll
                             HttpCookie sessionCookie = new HttpCookie("SessionId");
                             DateTime now = DateTime.Now;
                             sessionCookie.Value = guid;
-                            sessionCookie.Expires = now.AddMinutes(Convert.ToDouble("480"));
+                            sessionCookie.Expires = now.AddMinutes(480);
                             // Set cookie
                             Response.Cookies.Add(sessionCookie);
                             Session["SMSTOKEN"] = "SMS_AUTH";
@@ -296,16 +296,15 @@ namespace TwoFactorDll
 
                 // Validate method
                 if (Request.QueryString["method"] != null) {
-                    string method2 = Request.QueryString["method"];
-                    switch (method2) {
+                    switch (method) {
                         case "OUT OF BAND SMS":
                         lblSmsToken.Text = "In this method, you receive an sms with link, which you need to click to ACCEPT | DENY to complete the transaction";
-                        lblTokenTitle.Text = method2;
+                        lblTokenTitle.Text = method;
                         emailInputDiv.Style["display"] = "none";
                         break;
                         case "OUT OF BAND EMAIL":
                         lblSmsToken.Text = "In this method, you receive an email with link which you need to click to ACCEPT | DENY the transaction";
-                        lblTokenTitle.Text = method2;
+                        lblTokenTitle.Text = method;
                         phoneInputDiv.Style["display"] = "none";
                         break;
                     }
@@ -457,9 +456,9 @@ namespace TwoFactorDll
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; // For TLS 1.2
 
-            HttpWebRequest ex = (HttpWebRequest) HttpWebRequest.Create(URL);
-            ex.Method = "POST";
-            ex.ContentType = "application/json";
+            HttpWebRequest request = (HttpWebRequest) HttpWebRequest.Create(URL);
+            request.Method = "POST";
+            request.ContentType = "application/json";
 
             // Calculate timestamp and hash
             var epochTime = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -476,20 +475,20 @@ namespace TwoFactorDll
             }
             
             // Add headers
-            ex.Headers.Add("Customer-Key", customerKey);
-            ex.Headers.Add("Timestamp", timestamp);
-            ex.Headers.Add("Authorization", authHeader);
+            request.Headers.Add("Customer-Key", customerKey);
+            request.Headers.Add("Timestamp", timestamp);
+            request.Headers.Add("Authorization", authHeader);
 
             // Write JSON data to the request stream
-            using (Stream stream = ex.GetRequestStream()) {
+            using (Stream stream = request.GetRequestStream()) {
                 using (var streamOut = new System.IO.StreamWriter(stream, new UTF8Encoding(false))) {
                     streamOut.Write(DATA);
                 }
             }
             
-            HttpWebResponse ey = null;
+            HttpWebResponse response = null;
             try {
-                ey = (HttpWebResponse)ex.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
             }
             catch (WebException webException) when (webException.Response != null)
             {
@@ -499,7 +498,7 @@ namespace TwoFactorDll
             }
             
             // Read and return response
-            using (Stream streamIn = ey.GetResponseStream()) {
+            using (Stream streamIn = response.GetResponseStream()) {
                 if (streamIn != null) {
                     using (StreamReader streamReader = new StreamReader(streamIn)) {
                         String str = streamReader.ReadToEnd();

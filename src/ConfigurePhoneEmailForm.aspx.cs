@@ -92,16 +92,16 @@ namespace TwoFactorDll
                 Session["txId"] = null;
             string selectedMethod = Request.QueryString["method"];
             
-            string username1 = (string)Session["DomainUserName"];
-            string[] username2 = username1.Split('\\');
-            username1 = username2[1];
+            string username = (string)Session["DomainUserName"];
+            string[] usernameParts = username.Split('\\');
+            username = usernameParts[1];
 
             
             string otp = otpDigit1.Text + otpDigit2.Text + otpDigit3.Text +otpDigit4.Text+otpDigit5.Text+otpDigit6.Text;
-            string ans = ValidateOtp(otp, username1, selectedMethod, txId);
+            string ans = ValidateOtp(otp, username, selectedMethod, txId);
 
-            JavaScriptSerializer jSearilize = new JavaScriptSerializer();
-            Dictionary<string, object> response = jSearilize.Deserialize<Dictionary<string, object>>(ans);
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            Dictionary<string, object> response = serializer.Deserialize<Dictionary<string, object>>(ans);
 
             onValidateResponse(response);
         }
@@ -149,7 +149,7 @@ namespace TwoFactorDll
         // Authenticate the user if OTP validation was succesful
         private void onValidationSuccess(Dictionary<string, object> response)
         {
-            JavaScriptSerializer jSearilize = new JavaScriptSerializer();
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
             string method = Request.QueryString["method"];
             string username = (string)Session["DomainUserName"];
             string[] nameparts = username.Split('\\');
@@ -160,7 +160,7 @@ namespace TwoFactorDll
 
             string ans = ConfigureUser(username, method, phone, email);
 
-            Dictionary<string, object> configureddata = jSearilize.Deserialize<Dictionary<string, object>>(ans);
+            Dictionary<string, object> configureddata = serializer.Deserialize<Dictionary<string, object>>(ans);
             if (configureddata["Success"].ToString() != "SUCCESS") // the method was not stored
             {
                 onValidationFailed(configureddata);
@@ -185,7 +185,7 @@ namespace TwoFactorDll
 
         public string ConfigureUser(string username, string selectedMethod, string phone, string email)
         {
-            JavaScriptSerializer jSearilize = new JavaScriptSerializer();
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
 
 
             string BaseUrl = ConfigurationManager.AppSettings["BaseUrl"];
@@ -201,18 +201,18 @@ namespace TwoFactorDll
                 { "email", email },
                 { "enforce2faOnNextLogin", "false" }
             };
-            string idp_request = jSearilize.Serialize(updateData);
+            string idp_request = serializer.Serialize(updateData);
             string iResponse = CallMelroNixAPI(url, idp_request);
 
-            Dictionary<string, object> jResponse = jSearilize.Deserialize<Dictionary<string, object>>(iResponse);
+            Dictionary<string, object> jResponse = serializer.Deserialize<Dictionary<string, object>>(iResponse);
 
 
             if (jResponse["status"] == null)
-                return jSearilize.Serialize(new { Success = "FAILED", Message = "500: An error occurred while challenging the user." });
+                return serializer.Serialize(new { Success = "FAILED", Message = "500: An error occurred while challenging the user." });
             else if (jResponse["status"].ToString() != "SUCCESS")
-                return jSearilize.Serialize(new { Success = jResponse["status"], Message = "403: The strong authentication method you selected is not configured yet. Please configure it." });
+                return serializer.Serialize(new { Success = jResponse["status"], Message = "403: The strong authentication method you selected is not configured yet. Please configure it." });
 
-            return jSearilize.Serialize(new { Success = jResponse["status"] });
+            return serializer.Serialize(new { Success = jResponse["status"] });
         }
 
         private void SafeRedirect(string strRedirectUrl)
@@ -330,10 +330,10 @@ namespace TwoFactorDll
 
         private void ProcessChallengeResponse(string username, string method, string phone, string email)
         {
-            JavaScriptSerializer jSearilize = new JavaScriptSerializer();
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
 
             string ans = ChallengeUser(username, method, phone, email);
-            Dictionary<string, object> response = jSearilize.Deserialize<Dictionary<string, object>>(ans);
+            Dictionary<string, object> response = serializer.Deserialize<Dictionary<string, object>>(ans);
             if (!response.ContainsKey("txId")) // the challenge failed: show why
             {
                 Session["Message"] = response["Message"];
@@ -355,13 +355,13 @@ namespace TwoFactorDll
 
         public string ChallengeUser(string username, string selectedMethod, string phone, string email)
         {
-            JavaScriptSerializer jSearilize = new JavaScriptSerializer();
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
 
             string transactionName = "Windows MFA Login for " + username ;
 
             bool fetchUser = ShouldFetchUserFromMelronix(username, selectedMethod);
 
-            Dictionary<string, object> user1 = new Dictionary<string, object>
+            Dictionary<string, object> user = new Dictionary<string, object>
             {
                 { "username", username },
             };
@@ -372,9 +372,9 @@ namespace TwoFactorDll
             {
                 string userdata = FetchUserFromMelroNix(username);
                 if (userdata == null) // the user lookup failed
-                    return jSearilize.Serialize(new { Success = "FAILED", Message = "500: An error occurred while challenging the user." });
-                user1 = jSearilize.Deserialize<Dictionary<string, object>>(userdata);
-                username = (string)user1["username"];
+                    return serializer.Serialize(new { Success = "FAILED", Message = "500: An error occurred while challenging the user." });
+                user = serializer.Deserialize<Dictionary<string, object>>(userdata);
+                username = (string)user["username"];
             }
 
 
@@ -400,7 +400,7 @@ namespace TwoFactorDll
                     break;
                 case "ALTERNATE EMAIL":
                     challengeData["username"] = username;
-                    challengeData["alternateEmail"] = user1["alternateEmail"];
+                    challengeData["alternateEmail"] = user["alternateEmail"];
                     break;
                 case "KBA":
                 case "PUSH NOTIFICATIONS":
@@ -412,23 +412,23 @@ namespace TwoFactorDll
                     challengeData["username"] = email;
                     break;
                 default:
-                    challengeData["username"] = user1["username"];
+                    challengeData["username"] = user["username"];
                     break;
             }
 
             // Serialize the challenge data
-            string idp_request = jSearilize.Serialize(challengeData);
+            string idp_request = serializer.Serialize(challengeData);
             string BaseUrl = ConfigurationManager.AppSettings["BaseUrl"];
 
             string url = BaseUrl + "/api/auth/challenge";
             string iResponse = CallMelroNixAPI(url, idp_request);
 
-            Dictionary<string, object> jResponse = jSearilize.Deserialize<Dictionary<string, object>>(iResponse);
+            Dictionary<string, object> jResponse = serializer.Deserialize<Dictionary<string, object>>(iResponse);
 
             if (jResponse["status"] == null)
-                return jSearilize.Serialize(new { Success = "FAILED", Message = "500: An error occurred while challenging the user." });
+                return serializer.Serialize(new { Success = "FAILED", Message = "500: An error occurred while challenging the user." });
             else if (jResponse["status"].ToString() != "SUCCESS")
-                return jSearilize.Serialize(new { Success = jResponse["status"], Message = "403: The strong authentication method you selected is not configured yet. Please configure it." });
+                return serializer.Serialize(new { Success = jResponse["status"], Message = "403: The strong authentication method you selected is not configured yet. Please configure it." });
 
             object txId = jResponse["txId"];
             object authType = jResponse["authType"];
@@ -436,7 +436,7 @@ namespace TwoFactorDll
             object message = jResponse["message"];
             object qrCode = (selectedMethod == "MOBILE AUTHENTICATION") ? jResponse["qrCode"] : null;  //will be null for other methods not required.
             List<string> securityQuestions = (selectedMethod == "KBA") ? new List<string> { jResponse.ContainsKey("questions") && ((List<object>)jResponse["questions"]).Count > 0 ? ((Dictionary<string, object>)((List<object>)jResponse["questions"])[0])["question"].ToString() : null, jResponse.ContainsKey("questions") && ((List<object>)jResponse["questions"]).Count > 1 ? ((Dictionary<string, object>)((List<object>)jResponse["questions"])[1])["question"].ToString() : null } : null;
-            return jSearilize.Serialize(new { txId, authType, status, message, securityQuestions, qrCode });
+            return serializer.Serialize(new { txId, authType, status, message, securityQuestions, qrCode });
         }
 
         private bool ShouldFetchUserFromMelronix(string usernameparam, string selectedMethod)
@@ -472,13 +472,13 @@ namespace TwoFactorDll
             string URL = BaseUrl + "/api/admin/users/get";
             string user = CallMelroNixAPI(URL, DATA);
 
-            JavaScriptSerializer jSearilize = new JavaScriptSerializer();
-            Dictionary<string, object> response = jSearilize.Deserialize<Dictionary<string, object>>(user);
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            Dictionary<string, object> response = serializer.Deserialize<Dictionary<string, object>>(user);
 
             if (response["status"] == null)
                 return null;
             else if (response["status"].ToString() == "SUCCESS")
-                return jSearilize.Serialize(response);
+                return serializer.Serialize(response);
 
             return null;
         }
@@ -488,7 +488,7 @@ namespace TwoFactorDll
 
             string BaseUrl = ConfigurationManager.AppSettings["BaseUrl"];
             string CustomerID = ConfigurationManager.AppSettings["CustomerID"];
-            JavaScriptSerializer jSearilize = new JavaScriptSerializer();
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
 
             string url = BaseUrl + "/api/auth/validate";
             var json = new Dictionary<string, object> { { "token", otp } };
@@ -507,20 +507,20 @@ namespace TwoFactorDll
                 json["secretRequired"] = true;
             }
 
-            string idp_request = jSearilize.Serialize(json);
+            string idp_request = serializer.Serialize(json);
 
             string iResponse = CallMelroNixAPI(url, idp_request);
-            Dictionary<string, object> jResponse = jSearilize.Deserialize<Dictionary<string, object>>(iResponse);
+            Dictionary<string, object> jResponse = serializer.Deserialize<Dictionary<string, object>>(iResponse);
 
             if (jResponse["status"] == null)
             {
-                return jSearilize.Serialize(new { Success = false, Message = "500: An Error Occurred while validating OTP. Please contact your administrator" });
+                return serializer.Serialize(new { Success = false, Message = "500: An Error Occurred while validating OTP. Please contact your administrator" });
             }
             else if (jResponse["status"].ToString() != "SUCCESS")
             {
-                return jSearilize.Serialize(new { Success = false, Message = "400: Invalid otp entered. Please try again." });
+                return serializer.Serialize(new { Success = false, Message = "400: Invalid otp entered. Please try again." });
             }
-            return jSearilize.Serialize(new { Success = true });
+            return serializer.Serialize(new { Success = true });
         }
         private string CallMelroNixAPI(string URL, string DATA)
         {
@@ -573,14 +573,14 @@ namespace TwoFactorDll
                 {
                     if (respStream != null)
                     {
-                        using (StreamReader srd = new StreamReader(respStream))
+                        using (StreamReader reader = new StreamReader(respStream))
                         {
-                            string resultContent = srd.ReadToEnd();
-                            var json = new JavaScriptSerializer();
-                            var deserializedObject = json.DeserializeObject(resultContent);
+                            string resultContent = reader.ReadToEnd();
+                            var serializer = new JavaScriptSerializer();
+                            var deserializedObject = serializer.DeserializeObject(resultContent);
 
                             // Serialize the deserialized object back to ensure key ordering
-                            return json.Serialize(deserializedObject);
+                            return serializer.Serialize(deserializedObject);
                         }
                     }
                     else

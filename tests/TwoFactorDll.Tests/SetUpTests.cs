@@ -3,7 +3,7 @@ using Xunit;
 
 namespace TwoFactorDll.Tests;
 
-// Jobs 7 to 12: setting up a method, then finding it offered at the next sign-in.
+// Setting up a method, then finding it offered at the next sign-in.
 [Collection("site")]
 public class SetUpTests
 {

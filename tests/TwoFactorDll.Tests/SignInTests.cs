@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TwoFactorDll.Tests;
 
-// Jobs 1 to 6 and 13: the second factor at sign-in.
+// The second factor at sign-in, and the guards and buttons on every page.
 [Collection("site")]
 public class SignInTests
 {
